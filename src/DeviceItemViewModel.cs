@@ -1,7 +1,5 @@
 using System;
 using System.Windows;
-using Ellemex.OnlineMediaBase;
-using Ellemex.UIBase.Business;
 
 namespace Ellemex.DeviceManagerLibrary
 {

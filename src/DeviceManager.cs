@@ -653,13 +653,13 @@ namespace Ellemex.DeviceManagerLibrary
                     var deviceAndDirArray = deviceDir.SplitEx('|');
                     if (deviceAndDirArray.Count() == 2)
                     {
-                        var deviceUriArray = deviceAndDirArray[0].SplitEx(Path.VolumeSeparatorChar);
+                        var deviceUriArray = deviceAndDirArray[0].SplitEx(':');
                         if (deviceUriArray.Count() > 0)
                         {
                             // Backslashes become forward slashes and each path segment is
                             // URI-escaped, with a trailing slash always appended, e.g. "DCIM\My
                             // Pics" becomes "DCIM/My%20Pics/".
-                            var directoryStrArray = deviceAndDirArray[1].SplitEx(';').Select(dir => dir.Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)).Select(dir =>
+                            var directoryStrArray = deviceAndDirArray[1].SplitEx(';').Select(dir => dir.Replace('\\', Path.AltDirectorySeparatorChar)).Select(dir =>
                             {
                                 string escapedDataString = "";
 

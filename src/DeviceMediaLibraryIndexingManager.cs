@@ -7,8 +7,6 @@ using Ellemex.Library.Diagnostics;
 using Ellemex.Library.Extensions;
 using Ellemex.MediaLibrary;
 using Olymp.IndexingManager;
-using Olymp.Sdk;
-using Olymp.Sdk.Helper;
 using Olymp.Sdk.Properties;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using NMCoFoundation;
-using Ellemex;
 
 namespace Ellemex.DeviceManagerLibrary
 {

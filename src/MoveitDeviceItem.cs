@@ -22,10 +22,8 @@ using Ellemex.Framework.Toolkit;
 using Ellemex.Library;
 using Ellemex.Library.Extensions;
 using Ellemex.MediaLibrary;
-using Ellemex.MediaLibrary.SmmComponents;
 using NMCoFoundationLib;
 using NMDataServicesLib;
-using Olymp.Sdk.ViewModels;
 
 #endregion
 

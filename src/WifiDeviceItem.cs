@@ -1,6 +1,5 @@
 using DeviceConnectorLib;
 using Ellemex.Framework.MediaLibrary;
-using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmContracts.MediaLibrary;
 using Ellemex.MediaLibrary;
 using NMDataServicesLib;
