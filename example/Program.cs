@@ -3,13 +3,13 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using DeviceConnectorLib;
-using Ellemex.DeviceManagerLibrary;
+using Ellemex.Framework.SmmContracts.MediaLibrary;
 
 namespace Ellemex.DeviceManagerLibrary.Example
 {
     /// <summary>
     /// Lays out a USB stick as folders of the connector stand-in, lets DeviceManager find it,
-    /// prints it and ejects it.
+    /// prints it, copies a file to it and back, and ejects it.
     /// </summary>
     public static class Program
     {
@@ -46,6 +46,12 @@ namespace Ellemex.DeviceManagerLibrary.Example
             {
                 Console.WriteLine("  {0} ({1}): {2} of {3} bytes free", volume.Uri, volume.VolumeDisplayName, volume.FreeSpace, volume.TotalSpace);
             }
+
+            string pcFile = Path.Combine(root, "note.mp3");
+            File.WriteAllText(pcFile, "a note");
+            Uri onDevice = new Uri(device.GetTargetPath("note", ".mp3", device.CurrentVolumeInfo.Uri, MediaKind.Music));
+            Console.WriteLine("Copied to the device: " + device.CopyFile(new Uri(pcFile), onDevice, null, 0, null));
+            Console.WriteLine("Copied back: " + device.CopyFile(onDevice, new Uri(Path.Combine(root, "back.mp3")), null, 0, null));
 
             manager.EjectDevice(device);
             Console.WriteLine(manager.ConnectedDevices.Any() ? "The device is still there." : "Ejected: the device is gone.");

@@ -163,12 +163,13 @@ namespace DeviceConnectorLib
 
         public IStream CreateStream()
         {
-            return new StreamAdapter(File.OpenRead(this.LocalPath));
+            // The device layer releases streams without closing them, so they share the file.
+            return new StreamAdapter(new FileStream(this.LocalPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
         }
 
         public IStream CreateStreamEx(int flags, int reserved)
         {
-            return new StreamAdapter(File.Create(this.LocalPath));
+            return new StreamAdapter(new FileStream(this.LocalPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete));
         }
 
         internal virtual bool Serves(Type accessorType)
@@ -315,7 +316,7 @@ namespace DeviceConnectorLib
         public void CopyOnFileSys(INMDSDirectory sourceDirectory, string sourcePath, INMDSDirectory targetDirectory, string targetPath, int flags, INMDSProgressCallback callback)
         {
             string source = FolderDeviceConnector.GetLocalPath(new Uri(sourcePath));
-            string target = FolderDeviceConnector.GetLocalPath(new Uri(targetPath));
+            string target = this.GetWritablePath(targetPath);
             bool created = false;
             try
             {
@@ -358,7 +359,11 @@ namespace DeviceConnectorLib
 
         public void Delete(INMDSDirectory directory, string path, int flags)
         {
-            string target = FolderDeviceConnector.GetLocalPath(new Uri(path));
+            string target = this.GetWritablePath(path);
+            if (new Uri(path).Segments.Length <= 2)
+            {
+                throw new IOException("A device cannot delete its volume " + path);
+            }
             if (Directory.Exists(target))
             {
                 Directory.Delete(target, (flags & (int)NMDevS_DeleteOnFileSysFlags.NMDevS_DOFSF_DoDeletesRecursively) != 0);
@@ -375,7 +380,7 @@ namespace DeviceConnectorLib
 
         public void CreateDirectory(INMDSDirectory directory, string path, int flags)
         {
-            Directory.CreateDirectory(FolderDeviceConnector.GetLocalPath(new Uri(path)));
+            Directory.CreateDirectory(this.GetWritablePath(path));
         }
 
         public void CreateDirectoryEx(INMDSDirectory directory, string path, int flags, ref string resultPath)
@@ -411,6 +416,24 @@ namespace DeviceConnectorLib
                 return this.description.Elements("Placeholder").Any();
             }
             return base.Serves(accessorType);
+        }
+
+        /// <summary>
+        /// The local path of a URI that is written to; a volume not marked writable refuses it.
+        /// </summary>
+        private string GetWritablePath(string uri)
+        {
+            Uri target = new Uri(uri);
+            if (!target.IsFile)
+            {
+                string folder = target.Segments.Length > 1 ? Uri.UnescapeDataString(target.Segments[1].TrimEnd('/')) : string.Empty;
+                XElement volume = this.description.Elements("Volume").FirstOrDefault(item => (string)item.Attribute("Folder") == folder);
+                if (volume == null || !((bool?)volume.Attribute("Writable") ?? false))
+                {
+                    throw new UnauthorizedAccessException("The volume is not writable: " + uri);
+                }
+            }
+            return FolderDeviceConnector.GetLocalPath(target);
         }
 
         private int ReadBits(string attribute, params Type[] flagTypes)

@@ -64,7 +64,10 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             DeviceManager.Instance.FileChanged += (sender, e) => this.FileEvents.Enqueue(e);
             DeviceManager.Instance.ExecuteMonitor();
             WaitFor(() => DeviceManager.Instance.ConnectedDevices.Count() == 5 && this.Events.Count == 4);
+            this.StartUpDevices = DeviceManager.Instance.ConnectedDevices.ToList();
         }
+
+        public IList<DeviceItem> StartUpDevices { get; private set; }
 
         public string Root { get; private set; }
 

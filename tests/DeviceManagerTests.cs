@@ -21,9 +21,9 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         public void StartUpListsEveryDeviceOfEverySchemaAfterItsBlackLists()
         {
             string[] expected = { "usb://stick/", "usb://cam/", "wpd://phone/", "dcim://cam/", "nokia://odd/" };
-            Assert.Equal(expected.OrderBy(uri => uri), DeviceManager.Instance.ConnectedDevices.Select(device => device.DeviceUri.AbsoluteUri).OrderBy(uri => uri));
-            Assert.All(DeviceManager.Instance.ConnectedDevices, device => Assert.IsType<MoveitDeviceItem>(device));
-            Assert.All(DeviceManager.Instance.ConnectedDevices, device => Assert.True(device.IsConnectedAtStartup));
+            Assert.Equal(expected.OrderBy(uri => uri), this.host.StartUpDevices.Select(device => device.DeviceUri.AbsoluteUri).OrderBy(uri => uri));
+            Assert.All(this.host.StartUpDevices, device => Assert.IsType<MoveitDeviceItem>(device));
+            Assert.All(this.host.StartUpDevices, device => Assert.True(device.IsConnectedAtStartup));
 
             var stick = this.host.Events.Single(e => e.Item1.DeviceUri == new Uri("usb://stick/"));
             Assert.Equal(NMDevS_EVENT_TYPE.enDeviceLoggedIn, stick.Item1.DeviceState);
