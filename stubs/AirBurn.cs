@@ -167,6 +167,12 @@ namespace Olymp.Sdk.Helper
 
         private const int ChunkMilliseconds = 40;
 
+        /// <summary>
+        /// A transfer starts after this pause, as the server's do: the caller attaches its handlers
+        /// once the request has returned.
+        /// </summary>
+        private const int StartMilliseconds = 100;
+
         private static readonly Dictionary<string, string> MediaFolders = new Dictionary<string, string>
         {
             { "audio", "Ellemex MediaHome/Music/" },
@@ -388,7 +394,7 @@ namespace Olymp.Sdk.Helper
         {
             Thread thread = new Thread(() =>
             {
-                Thread.Sleep(ChunkMilliseconds);
+                Thread.Sleep(StartMilliseconds);
                 try
                 {
                     work();
