@@ -4,12 +4,13 @@ using System.Linq;
 using System.Threading;
 using DeviceConnectorLib;
 using Ellemex.Framework.SmmContracts.MediaLibrary;
+using Ellemex.MediaLibrary;
 
 namespace Ellemex.DeviceManagerLibrary.Example
 {
     /// <summary>
     /// Lays out a USB stick as folders of the connector stand-in, lets DeviceManager find it,
-    /// prints it, copies a file to it and back, and ejects it.
+    /// prints it, indexes its media, copies a file to it and back, and ejects it.
     /// </summary>
     public static class Program
     {
@@ -45,6 +46,17 @@ namespace Ellemex.DeviceManagerLibrary.Example
             foreach (VolumeInfo volume in device.Volumes)
             {
                 Console.WriteLine("  {0} ({1}): {2} of {3} bytes free", volume.Uri, volume.VolumeDisplayName, volume.FreeSpace, volume.TotalSpace);
+            }
+
+            DeviceMediaLibraryIndexingManager.Instance.StartScanning(device);
+            for (int wait = 0; wait < 500 && DeviceMediaLibraryIndexingManager.Instance.CheckIfDeviceIsInScan(device.DeviceUri); wait++)
+            {
+                Thread.Sleep(20);
+            }
+            Console.WriteLine("Indexed into the device library:");
+            foreach (Uri file in MediaLibraries.DeviceLibrary.Library.Drives.SelectMany(drive => drive.Files))
+            {
+                Console.WriteLine("  " + file);
             }
 
             string pcFile = Path.Combine(root, "note.mp3");

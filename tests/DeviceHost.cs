@@ -50,7 +50,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             AddDevice("wpd", "phone", "<Device Name='Phone' Caps='NMDevS_CAPS_MTP NMDevS_CAPS_SUPPORTS_WRITING NMDevS_DEVICE_CAPABILITY_PDA' FSCaps='" + FileSystemCaps + "' UniqueId='u-phone' HeuristicId='phone-1' TypeId='VID_04e8' MethodId='mtp'>"
                 + "<Volume Folder='SD' Type='NMDevVolume_HardDisk' Total='4000' Free='1000' Writable='true' />"
                 + "<Volume Folder='Phone' Type='NMDevVolume_Internal_Flash' Total='2000' Free='500' Writable='true' /></Device>",
-                "Phone/DCIM/p.jpg", "Phone/Music/m.mp3", "Phone/android/", "SD/Videos/v.mp4");
+                "Phone/DCIM/p.jpg", "Phone/Music/m.mp3", "Phone/Videos/pv.mp4", "Phone/android/", "SD/Videos/v.mp4", "SD/Other/o.mp3");
             AddDevice("usb", "cam", "<Device Name='Camera' Caps='NMDevS_CAPS_USB NMDevS_CAPS_DIGITAL_CAMERA NMDevS_DEVICE_CAPABILITY_STILLIMGCAPTURE' HeuristicId='cam-1'>"
                 + "<Volume Folder='Card' Type='NMDevVolume_HardDisk' Total='1000' Free='100' /></Device>",
                 "Card/DCIM/c.jpg");
