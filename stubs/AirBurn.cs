@@ -13,7 +13,6 @@ namespace Olymp.Sdk.Helper
 
     public enum TransferState
     {
-        Transferring,
         Transferred
     }
 

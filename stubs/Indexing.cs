@@ -176,12 +176,9 @@ namespace Olymp.IndexingManager
 
         public FileUpdateInfo(Drive drive, Uri uri, Uri oldUri)
         {
-            this.Drive = drive;
             this.Uri = uri;
             this.OldUri = oldUri;
         }
-
-        public Drive Drive { get; private set; }
 
         public Uri Uri { get; private set; }
 

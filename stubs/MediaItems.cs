@@ -296,8 +296,7 @@ namespace Ellemex.Framework.SmmBasics
 
     public enum GmdsUpdate
     {
-        NoUpdate,
-        Update
+        NoUpdate
     }
 
     /// <summary>
@@ -308,12 +307,9 @@ namespace Ellemex.Framework.SmmBasics
         public MediaPath(Uri uri, bool isFolder)
         {
             this.Uri = uri;
-            this.IsFolder = isFolder;
         }
 
         public Uri Uri { get; private set; }
-
-        public bool IsFolder { get; private set; }
     }
 
     /// <summary>

@@ -93,15 +93,12 @@ namespace Ellemex.Framework.MediaLibrary
     {
         private readonly ConcurrentDictionary<Uri, bool> files = new ConcurrentDictionary<Uri, bool>();
 
-        internal Drive(string driveName, bool isRemote)
+        internal Drive(string driveName)
         {
             this.DriveName = driveName;
-            this.IsRemote = isRemote;
         }
 
         public string DriveName { get; private set; }
-
-        public bool IsRemote { get; private set; }
 
         public bool IsSlowDevice { get; set; }
 
@@ -163,7 +160,7 @@ namespace Ellemex.Framework.MediaLibrary
 
         public Drive ForceDrive(string driveName, bool isRemote)
         {
-            return this.drives.GetOrAdd(driveName, name => new Drive(name, isRemote));
+            return this.drives.GetOrAdd(driveName, name => new Drive(name));
         }
 
         public Drive FindConnectedDrive(string driveName)
