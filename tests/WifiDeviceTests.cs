@@ -53,16 +53,16 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         {
             AirBurnDevice phone;
             WifiDeviceItem device = this.Connect("mover", out phone);
-            File.WriteAllBytes(Path.Combine(phone.Storages[0].Folder, "Music", "a.mp3"), new byte[100000]);
+            File.WriteAllBytes(Path.Combine(phone.Storages[0].Folder, "Music", "a.mp3"), new byte[200000]);
             string target = Path.Combine(this.host.Root, "pc", "wifi-a.mp3");
             ProgressRecorder progress = new ProgressRecorder();
 
             Assert.Equal(new Uri(target).AbsoluteUri, device.CopyFile(new Uri("wifi://mover/Card/Music/a.mp3"), new Uri(target), null, 0, progress));
-            Assert.Equal(100000, new FileInfo(target).Length);
+            Assert.Equal(200000, new FileInfo(target).Length);
             Assert.True(progress.Calls > 0);
 
             string song = Path.Combine(this.host.Root, "pc", "up.mp3");
-            File.WriteAllBytes(song, new byte[60000]);
+            File.WriteAllBytes(song, new byte[300000]);
             progress = new ProgressRecorder();
             device.CopyFile(new Uri(song), new Uri("wifi://mover/Card/up.mp3"), null, 0, progress);
             Assert.True(File.Exists(Path.Combine(phone.Storages[0].Folder, "Ellemex MediaHome", "Music", "up.mp3")));
@@ -77,7 +77,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             AirBurnDevice phone;
             WifiDeviceItem device = this.Connect("failer", out phone);
             string big = Path.Combine(this.host.Root, "pc", "big.mp3");
-            File.WriteAllBytes(big, new byte[200000]);
+            File.WriteAllBytes(big, new byte[500000]);
             string deep = Path.Combine(this.host.Root, "pc", new string('d', 200), "long.mp3");
             Directory.CreateDirectory(Path.GetDirectoryName(deep));
             File.WriteAllBytes(deep, new byte[10]);
@@ -139,7 +139,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         {
             phone = new AirBurnDevice(new Uri("wifi://" + host + "/"), host + "-1", host, 1102);
             AirBurnServer.Instance.AnnounceDevice(phone);
-            Storage card = new Storage("Card", this.Folder(host), 1000000) { Free = 100000 };
+            Storage card = new Storage("Card", this.Folder(host), 1000000) { Free = 400000 };
             Directory.CreateDirectory(Path.Combine(card.Folder, "Music"));
             AirBurnServer.Instance.AnnounceStorage(phone, card);
             Directory.CreateDirectory(Path.Combine(this.host.Root, "pc"));
