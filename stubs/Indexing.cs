@@ -309,10 +309,12 @@ namespace Ellemex.FileScannerLib
     /// </summary>
     public sealed class FileScannerSettings
     {
+        private static readonly string[] ImageExtensions = { ".jpg", ".jpeg", ".png", ".gif", ".bmp" };
+
         public bool IsMediaFile(Uri file)
         {
             string path = Uri.UnescapeDataString(file.AbsolutePath);
-            return path.IsAudio() || path.IsVideo() || new[] { ".jpg", ".jpeg", ".png", ".gif", ".bmp" }.Contains(System.IO.Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
+            return path.IsAudio() || path.IsVideo() || ImageExtensions.Contains(System.IO.Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
         }
     }
 
