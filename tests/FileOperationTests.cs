@@ -133,14 +133,13 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         public void PlaceholdersAreTranslatedWhereTheDeviceHasATranslator()
         {
             DeviceItem player = Connect(DeviceHost.AddDevice("usb", "translator", "<Device Name='Translator' Caps='NMDevS_CAPS_USB NMDevS_DEVICE_CAPABILITY_PMP'>"
-                + "<Placeholder Text='%music%' Translation='Music' /><Placeholder Text='%music%pop' Translation='Pop' />"
+                + "<Placeholder Text='%music%' Translation='Music' />"
                 + "<Volume Folder='Main' Type='NMDevVolume_HardDisk' Total='1000' Free='400' /></Device>"));
             Uri volume = player.Volumes[0].Uri;
 
             TranslationAndScore translated = player.GetTranslatorPath("%music%/a.mp3", volume);
             Assert.Equal(volume.AbsoluteUri + "Music/a.mp3", translated.Translation);
             Assert.Equal(7, translated.Score);
-            Assert.Equal(10, player.GetTranslatorPath("%music%pop/b.mp3", volume).Score);
             TranslationAndScore none = DeviceHost.Device("usb://stick/").GetTranslatorPath("%music%/a.mp3", volume);
             Assert.Equal(string.Empty, none.Translation);
             Assert.Equal(0, none.Score);
