@@ -119,6 +119,15 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         }
 
         /// <summary>
+        /// Reports the device's log-in and returns the device that DeviceManager made of it.
+        /// </summary>
+        public static DeviceItem Connect(Uri uri)
+        {
+            Report(NMDevS_EVENT_TYPE.enDeviceLoggedIn, uri);
+            return DeviceManager.Instance.GetConnectedDevice(uri);
+        }
+
+        /// <summary>
         /// Reports a device event as the connector's monitor does.
         /// </summary>
         public static void Report(NMDevS_EVENT_TYPE state, Uri deviceUri)

@@ -26,7 +26,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         [Fact]
         public void PathQueriesAskTheDeviceOnceAndKeepTheAnswer()
         {
-            DeviceItem device = Connect(DeviceHost.AddStick());
+            DeviceItem device = DeviceHost.Connect(DeviceHost.AddStick());
             Uri music = new Uri(device.DeviceUri, "Main/Music/");
             Uri later = new Uri(device.DeviceUri, "Main/Later/");
 
@@ -47,7 +47,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         [Fact]
         public void FilesAreCopiedBothWaysWithProgressAndMetadata()
         {
-            DeviceItem device = Connect(DeviceHost.AddStick());
+            DeviceItem device = DeviceHost.Connect(DeviceHost.AddStick());
             string song = this.PcFile("song.mp3", 100000);
             GenericMediaItem item = new GenericMediaItem(new Uri(song));
             GlobalMetadataProvider.SetMetadata(item.Uri, item.FileModificationTime, new ObjectMetadata(
@@ -70,7 +70,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         [Fact]
         public void DeviceWithoutFileSystemCopyGetsAStreamCopy()
         {
-            DeviceItem device = Connect(DeviceHost.AddDevice("usb", "streamer", "<Device Name='Streamer' Caps='NMDevS_CAPS_SUPPORTS_WRITING NMDevS_DEVICE_CAPABILITY_PMP' FSCaps='NMDevS_FSC_CanDeleteObject'>"
+            DeviceItem device = DeviceHost.Connect(DeviceHost.AddDevice("usb", "streamer", "<Device Name='Streamer' Caps='NMDevS_CAPS_SUPPORTS_WRITING NMDevS_DEVICE_CAPABILITY_PMP' FSCaps='NMDevS_FSC_CanDeleteObject'>"
                 + "<Volume Folder='Main' Type='NMDevVolume_HardDisk' Total='1000' Free='400' Writable='true' /></Device>"));
             string clip = this.PcFile("clip.mp4", 40000);
             ProgressRecorder progress = new ProgressRecorder();
@@ -98,8 +98,8 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         [Fact]
         public void FoldersAndFilesAreMadeAndRemoved()
         {
-            DeviceItem stick = Connect(DeviceHost.AddStick());
-            DeviceItem player = Connect(DeviceHost.AddStick("NMDevS_CAPS_SUPPORTS_WRITING NMDevS_DEVICE_CAPABILITY_PMP"));
+            DeviceItem stick = DeviceHost.Connect(DeviceHost.AddStick());
+            DeviceItem player = DeviceHost.Connect(DeviceHost.AddStick("NMDevS_CAPS_SUPPORTS_WRITING NMDevS_DEVICE_CAPABILITY_PMP"));
             Uri stickFolder = new Uri(stick.DeviceUri, "Main/New/Sub/");
             Uri playerFolder = new Uri(player.DeviceUri, "Main/A/B/");
 
@@ -118,7 +118,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         [Fact]
         public void MediaIsPlacedUnderItsKindsFolder()
         {
-            DeviceItem stick = Connect(DeviceHost.AddStick());
+            DeviceItem stick = DeviceHost.Connect(DeviceHost.AddStick());
             Uri volume = stick.Volumes[0].Uri;
 
             Assert.Equal(volume.AbsoluteUri + "Ellemex MediaHome/Music/my%20song.mp3", stick.GetTargetPath("my song", ".mp3", volume, MediaKind.Music));
@@ -132,7 +132,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         [Fact]
         public void PlaceholdersAreTranslatedWhereTheDeviceHasATranslator()
         {
-            DeviceItem player = Connect(DeviceHost.AddDevice("usb", "translator", "<Device Name='Translator' Caps='NMDevS_CAPS_USB NMDevS_DEVICE_CAPABILITY_PMP'>"
+            DeviceItem player = DeviceHost.Connect(DeviceHost.AddDevice("usb", "translator", "<Device Name='Translator' Caps='NMDevS_CAPS_USB NMDevS_DEVICE_CAPABILITY_PMP'>"
                 + "<Placeholder Text='%music%' Translation='Music' />"
                 + "<Volume Folder='Main' Type='NMDevVolume_HardDisk' Total='1000' Free='400' /></Device>"));
             Uri volume = player.Volumes[0].Uri;
@@ -149,7 +149,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         public void RefreshRereadsVolumesSpaceAndCapabilities()
         {
             Uri uri = DeviceHost.AddStick();
-            DeviceItem device = Connect(uri);
+            DeviceItem device = DeviceHost.Connect(uri);
             DeviceHost.SetVolumes(uri, "<Volume Folder='Main' Type='NMDevVolume_HardDisk' Total='1000' Free='100' /><Volume Folder='Card' Type='NMDevVolume_HardDisk' Total='3000' Free='2500' />");
 
             device.UpdateVolumeSpace();
@@ -209,7 +209,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
                 + "<Placeholder Text='%music%' Translation='Music' />"
                 + "<Volume Folder='Main' Type='NMDevVolume_HardDisk' Total='1000' Free='400' Writable='true' />"
                 + "<Volume Folder='Locked' Type='NMDevVolume_HardDisk' Total='1000' Free='400' /></Device>", "Locked/Music/a.mp3");
-            DeviceItem device = Connect(uri);
+            DeviceItem device = DeviceHost.Connect(uri);
 
             Assert.Equal(MediaTransferErrorCode.FileNotFound, Code(() => device.DeleteFolder(new Uri(uri, "Main/None/"))));
             Assert.Equal(MediaTransferErrorCode.AccessDenied, Code(() => device.DeleteFolder(new Uri(uri, "Locked/Music/"))));
@@ -217,12 +217,6 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             Assert.Equal(MediaTransferErrorCode.ArgumentInvalid, Code(() => device.GetTranslatorPath("%music%", null)));
             Assert.Equal(MediaTransferErrorCode.OperationNotSupport, Code(() => device.FolderExists(new Uri("Music/", UriKind.Relative))));
             Assert.Equal(MediaTransferErrorCode.OperationNotSupport, Code(() => device.CopyFile(new Uri("a.mp3", UriKind.Relative), new Uri(uri, "Main/a.mp3"), null, 0, null)));
-        }
-
-        private static DeviceItem Connect(Uri uri)
-        {
-            DeviceHost.Report(NMDevS_EVENT_TYPE.enDeviceLoggedIn, uri);
-            return DeviceManager.Instance.GetConnectedDevice(uri);
         }
 
         private static MediaTransferErrorCode Code(Action action)

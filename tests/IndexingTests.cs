@@ -30,8 +30,8 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         [Fact]
         public void QueuedDevicesAreScannedOneAfterTheOther()
         {
-            DeviceItem first = Connect(DeviceHost.AddStick());
-            DeviceItem second = Connect(DeviceHost.AddStick());
+            DeviceItem first = DeviceHost.Connect(DeviceHost.AddStick());
+            DeviceItem second = DeviceHost.Connect(DeviceHost.AddStick());
 
             bool[] observed = null;
             Library.Invoke(
@@ -86,8 +86,8 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         [Fact]
         public void RemovedDeviceLetsTheQueueGoOnAndIsNotScannedAgain()
         {
-            DeviceItem removed = Connect(DeviceHost.AddStick());
-            DeviceItem next = Connect(DeviceHost.AddStick());
+            DeviceItem removed = DeviceHost.Connect(DeviceHost.AddStick());
+            DeviceItem next = DeviceHost.Connect(DeviceHost.AddStick());
 
             Library.Invoke(
                 () =>
@@ -116,7 +116,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         [Fact]
         public void ChosenFoldersAreIndexedAndDropped()
         {
-            DeviceItem stick = Connect(DeviceHost.AddStick());
+            DeviceItem stick = DeviceHost.Connect(DeviceHost.AddStick());
             Uri music = new Uri(stick.DeviceUri, "Main/Music");
 
             Manager.AddIndexFolders(new[] { music }, stick);
@@ -133,7 +133,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         [Fact]
         public void FileChangeBatchesUpdateTheDeviceLibrary()
         {
-            DeviceItem stick = Connect(DeviceHost.AddStick());
+            DeviceItem stick = DeviceHost.Connect(DeviceHost.AddStick());
             Uri volume = stick.Volumes[0].Uri;
             Manager.StartScanning(stick);
             WaitUntilScanned(stick);
@@ -152,12 +152,6 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             DeviceFileMonitor.ReportChanges(new[] { new DeviceFileChangedEventArgs { FileState = NMDevS_EVENT_TYPE.NMeDevSEventRemove, FilePath = new Uri(volume, "Music/new.mp3").AbsoluteUri } });
             WaitUntilScanned(stick);
             Assert.Equal(new[] { new Uri(volume, "Music/b.mp3") }, Files(volume));
-        }
-
-        private static DeviceItem Connect(Uri uri)
-        {
-            DeviceHost.Report(NMDevS_EVENT_TYPE.enDeviceLoggedIn, uri);
-            return DeviceManager.Instance.GetConnectedDevice(uri);
         }
 
         private static Uri[] Files(Uri volume)
