@@ -102,6 +102,8 @@ namespace Olymp.Sdk.Helper
     {
         private static readonly AirBurnServer instance = new AirBurnServer();
 
+        private readonly ConcurrentDictionary<string, AirBurnDevice> devices = new ConcurrentDictionary<string, AirBurnDevice>();
+
         private AirBurnServer()
         {
         }
@@ -125,6 +127,7 @@ namespace Olymp.Sdk.Helper
         /// </summary>
         public void AnnounceDevice(AirBurnDevice device)
         {
+            this.devices[device.DeviceUri.Host] = device;
             this.Report(new AirBurnDeviceChangedEventArgs { NewDevice = device });
         }
 
@@ -144,6 +147,15 @@ namespace Olymp.Sdk.Helper
         {
             device.Disconnected = true;
             this.Report(new AirBurnDeviceChangedEventArgs { OldDevice = device });
+        }
+
+        /// <summary>
+        /// The announced device with that host that has not departed, or null.
+        /// </summary>
+        internal AirBurnDevice FindDevice(string host)
+        {
+            AirBurnDevice device;
+            return this.devices.TryGetValue(host, out device) && !device.Disconnected ? device : null;
         }
 
         private void Report(AirBurnDeviceChangedEventArgs e)

@@ -1,6 +1,8 @@
 // Stand-in for the native device connector, which is a host program that cannot be had here. It
 // serves devices from folders: <RootFolder>/<scheme>/<host>/ is a device, described by device.xml
 // beside its volumes, and each volume is a sub-folder holding the device's files and folders.
+// Paths are found regardless of case, as on the devices. wifi://<host>/<storage>/<path> is served
+// from that storage's folder of the wifi phone that the AirBurn stand-in has announced.
 // What the device layer hands to a device is recorded in Received, where the example and the tests
 // read it back.
 //
@@ -23,6 +25,7 @@ namespace DeviceConnectorLib
     using Ellemex.Library;
     using NMCoFoundationLib;
     using NMDataServicesLib;
+    using Olymp.Sdk.Helper;
 
     /// <summary>
     /// The setting and the records of the connector stand-in.
@@ -91,13 +94,35 @@ namespace DeviceConnectorLib
             {
                 return Directory.Exists(schemaFolder) ? new SchemaEntry(uri, schemaFolder) : null;
             }
-            string deviceFolder = Path.Combine(schemaFolder, uri.Host);
+            string relativePath = Uri.UnescapeDataString(uri.AbsolutePath).Trim('/');
+            if (uri.Scheme == "wifi")
+            {
+                // A wifi phone's files are those of its storages: wifi://<host>/<storage>/<path>.
+                string[] parts = relativePath.Split(new[] { '/' }, 2);
+                AirBurnDevice device = AirBurnServer.Instance.FindDevice(uri.Host);
+                Storage storage = device == null ? null : device.Storages.FirstOrDefault(item => item.Name == parts[0]);
+                return storage == null ? null : new ConnectorEntry(uri, Resolve(storage.Folder, parts.Length > 1 ? parts[1] : string.Empty));
+            }
+            string deviceFolder = Resolve(schemaFolder, uri.Host);
             if (!File.Exists(Path.Combine(deviceFolder, DescriptionFileName)))
             {
                 return null;
             }
-            string relativePath = Uri.UnescapeDataString(uri.AbsolutePath).Trim('/');
-            return relativePath.Length == 0 ? new DeviceEntry(uri, deviceFolder) : new ConnectorEntry(uri, Path.Combine(deviceFolder, relativePath));
+            return relativePath.Length == 0 ? new DeviceEntry(uri, deviceFolder) : new ConnectorEntry(uri, Resolve(deviceFolder, relativePath));
+        }
+
+        /// <summary>
+        /// Joins a relative path to a folder, finding each segment that exists regardless of case,
+        /// as the devices' file systems do; a segment that does not exist keeps its name.
+        /// </summary>
+        private static string Resolve(string folder, string relativePath)
+        {
+            foreach (string segment in relativePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string match = Directory.Exists(folder) ? Directory.EnumerateFileSystemEntries(folder).FirstOrDefault(entry => string.Equals(Path.GetFileName(entry), segment, StringComparison.OrdinalIgnoreCase)) : null;
+                folder = match ?? Path.Combine(folder, segment);
+            }
+            return folder;
         }
     }
 

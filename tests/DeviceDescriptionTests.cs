@@ -35,7 +35,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             Assert.Equal(40000000000, stick.TotalSpace);
             Assert.Equal(12000000000, stick.FreeSpace);
             Assert.Equal("SD card", stick.Volumes[1].VolumeDisplayName);
-            Assert.Equal(new Uri(Path.Combine(this.host.Root, "usb/stick/Main") + "/"), stick.Volumes[0].FilePath);
+            Assert.Equal(new Uri(Path.Combine(this.host.Root, "usb/Stick/Main") + "/"), stick.Volumes[0].FilePath);
             Assert.Same(stick.Volumes[0], stick.CurrentVolumeInfo);
             Assert.Same(stick.Volumes[1], stick.MaxFlashFreeSpaceVolumeInfo);
             Assert.Same(stick.Volumes[0], stick.MaxMemoryFreeSpaceVolumeInfo);

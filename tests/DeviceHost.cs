@@ -42,7 +42,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
                 Path.Combine(Ellemex.Framework.MediaLibrary.MediaLibrary.DefaultLibraryFolder, "DevicesSettings.xml"),
                 "<Settings><Idphone-1><IndexFolders><Volume VolumeDescription='Phone' Folders='DCIM:Music' /></IndexFolders></Idphone-1></Settings>");
 
-            AddDevice("usb", "stick", "<Device Name='Stick' Caps='" + UsbCaps + "' FSCaps='" + FileSystemCaps + "' UniqueId='stick-1' HeuristicId='h-stick' TypeId='VID_0781' MethodId='usbms'>"
+            AddDevice("usb", "Stick", "<Device Name='Stick' Caps='" + UsbCaps + "' FSCaps='" + FileSystemCaps + "' UniqueId='stick-1' HeuristicId='h-stick' TypeId='VID_0781' MethodId='usbms'>"
                 + "<Metadata Key='NMDevS_Metedata_DeviceUrl' Value='http://stick.example/' />"
                 + "<Volume Folder='Card' Description='SD card' Type='NMDevVolume_HardDisk' Total='32000000000' Free='10000000000' Writable='true' />"
                 + "<Volume Folder='Main' Description='Internal' Type='NMDevVolume_Internal_Flash' Total='8000000000' Free='2000000000' Writable='true' /></Device>",
@@ -50,7 +50,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             AddDevice("wpd", "phone", "<Device Name='Phone' Caps='NMDevS_CAPS_MTP NMDevS_CAPS_SUPPORTS_WRITING NMDevS_DEVICE_CAPABILITY_PDA' FSCaps='" + FileSystemCaps + "' UniqueId='u-phone' HeuristicId='phone-1' TypeId='VID_04e8' MethodId='mtp'>"
                 + "<Volume Folder='SD' Type='NMDevVolume_HardDisk' Total='4000' Free='1000' Writable='true' />"
                 + "<Volume Folder='Phone' Type='NMDevVolume_Internal_Flash' Total='2000' Free='500' Writable='true' /></Device>",
-                "Phone/DCIM/p.jpg", "Phone/Music/m.mp3", "Phone/Videos/pv.mp4", "Phone/android/", "SD/Videos/v.mp4", "SD/Other/o.mp3");
+                "Phone/DCIM/p.jpg", "Phone/Music/m.mp3", "Phone/Videos/pv.mp4", "Phone/Android/", "SD/Videos/v.mp4", "SD/Other/o.mp3");
             AddDevice("usb", "cam", "<Device Name='Camera' Caps='NMDevS_CAPS_USB NMDevS_CAPS_DIGITAL_CAMERA NMDevS_DEVICE_CAPABILITY_STILLIMGCAPTURE' HeuristicId='cam-1'>"
                 + "<Volume Folder='Card' Type='NMDevVolume_HardDisk' Total='1000' Free='100' /></Device>",
                 "Card/DCIM/c.jpg");

@@ -74,12 +74,15 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             AirBurnDevice phone = new AirBurnDevice(new Uri("wifi://browser/"), "browser-1", "Browser", 1102);
             AirBurnServer.Instance.AnnounceDevice(phone);
             AirBurnServer.Instance.AnnounceStorage(phone, new Storage("Card", Path.Combine(this.host.Root, "airburn", "browser"), 1000));
+            Directory.CreateDirectory(Path.Combine(phone.Storages[0].Folder, "Music"));
+            File.WriteAllText(Path.Combine(phone.Storages[0].Folder, "Music", "x.mp3"), "x");
             DeviceItem device = DeviceManager.Instance.GetConnectedDevice(phone.DeviceUri);
 
             Manager.StartScanning(device);
             WaitUntilScanned(device);
 
             Assert.Contains("Browse", phone.Received);
+            Assert.Equal(new[] { new Uri("wifi://browser/Card/Music/x.mp3") }, Files(device.Volumes[0].Uri));
             AirBurnServer.Instance.AnnounceDeparture(phone);
         }
 
