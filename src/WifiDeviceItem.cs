@@ -157,8 +157,8 @@ namespace Ellemex.DeviceManagerLibrary
             // The target path is rebuilt from the name and extension on the current volume, using
             // the media kind taken from the extension. Kinds that are neither video nor audio are
             // treated as images.
-            var fileName = Path.GetFileNameWithoutExtension(filePath.AbsoluteUri);
-            var fileExt = Path.GetExtension(filePath.AbsoluteUri);
+            var fileName = Path.GetFileNameWithoutExtension(filePath.LocalPath);
+            var fileExt = Path.GetExtension(filePath.LocalPath);
             MediaKind mk = MediaKind.Image;
             if (filePath.LocalPath.IsVideo())
             {

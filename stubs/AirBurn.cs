@@ -293,11 +293,16 @@ namespace Olymp.Sdk.Helper
                 foreach (KeyValuePair<string, string> file in files)
                 {
                     string source = this.GetStoragePath(file.Key);
-                    this.FileTransfers.Remove(file.Key);
-                    if (File.Exists(source))
+                    if (!File.Exists(source))
                     {
+                        this.FileTransfers.Remove(file.Key);
+                    }
+                    else
+                    {
+                        // The running entry comes before the queued one goes, so a poll sees one.
                         DataTransfer transfer = new DataTransfer { ContentType = "file", Path = file.Value, Size = new FileInfo(source).Length };
                         string key = this.Start(this.DataTransfersIn, transfer);
+                        this.FileTransfers.Remove(file.Key);
                         try
                         {
                             this.Transfer(source, file.Value, transfer);

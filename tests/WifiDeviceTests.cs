@@ -61,11 +61,11 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             Assert.Equal(200000, new FileInfo(target).Length);
             Assert.True(progress.Calls > 0);
 
-            string song = Path.Combine(this.host.Root, "pc", "up.mp3");
+            string song = Path.Combine(this.host.Root, "pc", "Up One.mp3");
             File.WriteAllBytes(song, new byte[300000]);
             progress = new ProgressRecorder();
-            device.CopyFile(new Uri(song), new Uri("wifi://mover/Card/up.mp3"), null, 0, progress);
-            Assert.True(File.Exists(Path.Combine(phone.Storages[0].Folder, "Ellemex MediaHome", "Music", "up.mp3")));
+            device.CopyFile(new Uri(song), new Uri("wifi://mover/Card/Up One.mp3"), null, 0, progress);
+            Assert.True(File.Exists(Path.Combine(phone.Storages[0].Folder, "Ellemex MediaHome", "Music", "Up One.mp3")));
             Assert.True(progress.Calls > 0);
             Assert.True(device.FileExists(new Uri(song)));
             AirBurnServer.Instance.AnnounceDeparture(phone);
