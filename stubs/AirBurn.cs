@@ -274,9 +274,20 @@ namespace Olymp.Sdk.Helper
         /// </summary>
         public bool FileExists(string uri)
         {
-            string[] parts = Uri.UnescapeDataString(new Uri(uri).AbsolutePath).TrimStart('/').Split(new[] { '/' }, 2);
-            Storage storage = this.Storages.FirstOrDefault(item => item.Name == parts[0]);
-            return storage != null && parts.Length > 1 && File.Exists(Path.Combine(storage.Folder, parts[1]));
+            string path;
+            Storage storage = this.FindStorage(new Uri(uri), out path);
+            return storage != null && path.Length > 0 && File.Exists(Path.Combine(storage.Folder, path));
+        }
+
+        /// <summary>
+        /// The storage that a device URI (wifi://host/storage/path) names, with the unescaped path
+        /// in it; null where the device has no such storage.
+        /// </summary>
+        internal Storage FindStorage(Uri uri, out string path)
+        {
+            string[] parts = Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/').Split(new[] { '/' }, 2);
+            path = parts.Length > 1 ? parts[1] : string.Empty;
+            return this.Storages.FirstOrDefault(item => item.Name == parts[0]);
         }
 
         /// <summary>

@@ -94,20 +94,20 @@ namespace DeviceConnectorLib
             {
                 return Directory.Exists(schemaFolder) ? new SchemaEntry(uri, schemaFolder) : null;
             }
-            string relativePath = Uri.UnescapeDataString(uri.AbsolutePath).Trim('/');
             if (uri.Scheme == "wifi")
             {
                 // A wifi phone's files are those of its storages: wifi://<host>/<storage>/<path>.
-                string[] parts = relativePath.Split(new[] { '/' }, 2);
+                string path = null;
                 AirBurnDevice device = AirBurnServer.Instance.FindDevice(uri.Host);
-                Storage storage = device == null ? null : device.Storages.FirstOrDefault(item => item.Name == parts[0]);
-                return storage == null ? null : new ConnectorEntry(uri, Resolve(storage.Folder, parts.Length > 1 ? parts[1] : string.Empty));
+                Storage storage = device == null ? null : device.FindStorage(uri, out path);
+                return storage == null ? null : new ConnectorEntry(uri, Resolve(storage.Folder, path));
             }
             string deviceFolder = Resolve(schemaFolder, uri.Host);
             if (!File.Exists(Path.Combine(deviceFolder, DescriptionFileName)))
             {
                 return null;
             }
+            string relativePath = Uri.UnescapeDataString(uri.AbsolutePath).Trim('/');
             return relativePath.Length == 0 ? new DeviceEntry(uri, deviceFolder) : new ConnectorEntry(uri, Resolve(deviceFolder, relativePath));
         }
 
