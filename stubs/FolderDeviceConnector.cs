@@ -2,7 +2,8 @@
 // serves devices from folders: <RootFolder>/<scheme>/<host>/ is a device, described by device.xml
 // beside its volumes, and each volume is a sub-folder holding the device's files and folders.
 // Paths are found regardless of case, as on the devices. wifi://<host>/<storage>/<path> is served
-// from that storage's folder of the wifi phone that the AirBurn stand-in has announced.
+// from that storage's folder of the wifi phone that the AirBurn stand-in has announced; any other
+// wifi device, a TV say, is a folder device like those of every other schema.
 // What the device layer hands to a device is recorded in Received, where the example and the tests
 // read it back.
 //
@@ -94,12 +95,12 @@ namespace DeviceConnectorLib
             {
                 return Directory.Exists(schemaFolder) ? new SchemaEntry(uri, schemaFolder) : null;
             }
-            if (uri.Scheme == "wifi")
+            AirBurnDevice phone = uri.Scheme == "wifi" ? AirBurnServer.Instance.FindDevice(uri.Host) : null;
+            if (phone != null)
             {
                 // A wifi phone's files are those of its storages: wifi://<host>/<storage>/<path>.
-                string path = null;
-                AirBurnDevice device = AirBurnServer.Instance.FindDevice(uri.Host);
-                Storage storage = device == null ? null : device.FindStorage(uri, out path);
+                string path;
+                Storage storage = phone.FindStorage(uri, out path);
                 return storage == null ? null : new ConnectorEntry(uri, Resolve(storage.Folder, path));
             }
             string deviceFolder = Resolve(schemaFolder, uri.Host);

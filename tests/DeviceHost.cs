@@ -57,13 +57,15 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             AddDevice("dcim", "cam", "<Device Name='DCIM' Caps='NMDevS_CAPS_DIGITAL_CAMERA NMDevS_DEVICE_CAPABILITY_STILLIMGCAPTURE' HeuristicId='cam-1'>"
                 + "<Volume Folder='DCIM' Type='NMDevVolume_HardDisk' Total='1000' Free='100' /></Device>",
                 "DCIM/c.jpg");
+            AddDevice("wifi", "tv", "<Device Name='TV' Caps='NMDevS_DEVICE_CAPABILITY_PWG NMDevS_DEVICE_CAPABILITY_UPnP NMDevS_CAPS_UPnP_Uri' HeuristicId='tv-1'>"
+                + "<Volume Folder='Media' Type='NMDevVolume_HardDisk' Total='1000' Free='100' /></Device>");
             AddDevice("nokia", "odd", "<Device Name='Odd' Caps='NMDevS_CAPS_SUPPORTS_MUSIC' HeuristicId='odd-1'>"
                 + "<Volume Folder='Main' Type='NMDevVolume_HardDisk' Total='1000' Free='100' /></Device>");
 
             DeviceManager.Instance.DeviceChanged += (sender, e) => this.Events.Enqueue(Tuple.Create(e, FolderDeviceConnector.Received.ToList()));
             DeviceManager.Instance.FileChanged += (sender, e) => this.FileEvents.Enqueue(e);
             DeviceManager.Instance.ExecuteMonitor();
-            WaitFor(() => DeviceManager.Instance.ConnectedDevices.Count() == 5 && this.Events.Count == 4);
+            WaitFor(() => DeviceManager.Instance.ConnectedDevices.Count() == 6 && this.Events.Count == 5);
             this.StartUpDevices = DeviceManager.Instance.ConnectedDevices.ToList();
         }
 

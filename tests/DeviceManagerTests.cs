@@ -20,10 +20,11 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         [Fact]
         public void StartUpListsEveryDeviceOfEverySchemaAfterItsBlackLists()
         {
-            string[] expected = { "usb://stick/", "usb://cam/", "wpd://phone/", "dcim://cam/", "nokia://odd/" };
+            string[] expected = { "usb://stick/", "usb://cam/", "wpd://phone/", "dcim://cam/", "nokia://odd/", "wifi://tv/" };
             Assert.Equal(expected.OrderBy(uri => uri), this.host.StartUpDevices.Select(device => device.DeviceUri.AbsoluteUri).OrderBy(uri => uri));
             Assert.All(this.host.StartUpDevices, device => Assert.IsType<MoveitDeviceItem>(device));
             Assert.All(this.host.StartUpDevices, device => Assert.True(device.IsConnectedAtStartup));
+            Assert.Equal(DeviceType.WifiDevice, this.host.StartUpDevices.Single(device => device.DeviceUri == new Uri("wifi://tv/")).DeviceType);
 
             var stick = this.host.Events.Single(e => e.Item1.DeviceUri == new Uri("usb://stick/"));
             Assert.Equal(NMDevS_EVENT_TYPE.enDeviceLoggedIn, stick.Item1.DeviceState);
