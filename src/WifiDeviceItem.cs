@@ -240,7 +240,7 @@ namespace Ellemex.DeviceManagerLibrary
         private void CopyFileToPC(string type, string sourcePath, string targetPath, INMDSProgressCallback callback)
         {
             string storageName = airBurnDevice.Storages.First().Name;
-            var fileUrl = sourcePath.Replace("/" + storageName, "");
+            var fileUrl = sourcePath.StartsWith("/" + storageName, StringComparison.Ordinal) ? sourcePath.Substring(storageName.Length + 1) : sourcePath;
             var filepath = targetPath;
             if (airBurnDevice.Disconnected)
             {
@@ -471,10 +471,9 @@ namespace Ellemex.DeviceManagerLibrary
             {
                 mediaType = "Photo";
             }
-            // Device paths are made relative by removing "/" plus the name of the first storage.
-            // Every occurrence of that text in the path is removed, not only the leading one.
+            // Device paths are made relative by removing the leading "/" plus the name of the first storage.
             string storageName = airBurnDevice.Storages.First().Name;
-            var fileUrl = sourceUri.LocalPath.Replace("/" + storageName, "");
+            var fileUrl = sourceUri.LocalPath.StartsWith("/" + storageName, StringComparison.Ordinal) ? sourceUri.LocalPath.Substring(storageName.Length + 1) : sourceUri.LocalPath;
             airBurnDevice.DeleteFile(mediaType, new List<string> { fileUrl });
 
             while (true)

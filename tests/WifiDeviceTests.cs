@@ -53,11 +53,11 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         {
             AirBurnDevice phone;
             WifiDeviceItem device = this.Connect("mover", out phone);
-            File.WriteAllBytes(Path.Combine(phone.Storages[0].Folder, "Music", "a.mp3"), new byte[200000]);
+            File.WriteAllBytes(Path.Combine(phone.Storages[0].Folder, "Music", "Cardio.mp3"), new byte[200000]);
             string target = Path.Combine(this.host.Root, "pc", "wifi-a.mp3");
             ProgressRecorder progress = new ProgressRecorder();
 
-            Assert.Equal(new Uri(target).AbsoluteUri, device.CopyFile(new Uri("wifi://mover/Card/Music/a.mp3"), new Uri(target), null, 0, progress));
+            Assert.Equal(new Uri(target).AbsoluteUri, device.CopyFile(new Uri("wifi://mover/Card/Music/Cardio.mp3"), new Uri(target), null, 0, progress));
             Assert.Equal(200000, new FileInfo(target).Length);
             Assert.True(progress.Calls > 0);
 
@@ -107,12 +107,12 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         {
             AirBurnDevice phone;
             WifiDeviceItem device = this.Connect("deleter", out phone);
-            string file = Path.Combine(phone.Storages[0].Folder, "Music", "gone.mp3");
+            string file = Path.Combine(phone.Storages[0].Folder, "Music", "Cardgone.mp3");
             File.WriteAllBytes(file, new byte[10]);
 
-            device.DeleteFile(MediaKind.Audio, new Uri("wifi://deleter/Card/Music/gone.mp3"));
+            device.DeleteFile(MediaKind.Audio, new Uri("wifi://deleter/Card/Music/Cardgone.mp3"));
             Assert.False(File.Exists(file));
-            Assert.Equal("deletion failed", Assert.Throws<Exception>(() => device.DeleteFile(MediaKind.Audio, new Uri("wifi://deleter/Card/Music/gone.mp3"))).Message);
+            Assert.Equal("deletion failed", Assert.Throws<Exception>(() => device.DeleteFile(MediaKind.Audio, new Uri("wifi://deleter/Card/Music/Cardgone.mp3"))).Message);
             Assert.Empty(phone.FilesToDelete);
             AirBurnServer.Instance.AnnounceDeparture(phone);
         }
