@@ -638,10 +638,10 @@ namespace Ellemex.DeviceManagerLibrary
                 catch (Exception ex)
                 {
                     MHStackTrace.Instance.Trace(ex);
+                    throw;
                 }
 
-                // The thumbnail is written even if the copy above threw, because that exception is
-                // only traced.
+                // The thumbnail is only written once the copy above has succeeded.
                 WriteThumbnailToDevice(mediaItem, resultPath);
             }
         }
@@ -952,8 +952,8 @@ namespace Ellemex.DeviceManagerLibrary
             catch (COMException ex)
             {
                 // On a cancelled copy the partly written target is removed. On the device it goes
-                // through DeleteFile; on the PC it goes through File.Delete. Any other COM error
-                // is swallowed here without a trace.
+                // through DeleteFile; on the PC it goes through File.Delete. Every COM error is
+                // then handed on, so that the public CopyFile maps it to CopyCanceled or IOFailed.
                 const int ERROR_CANCELLED = unchecked((int)(0x80042232));
 
                 if (ex.ErrorCode == ERROR_CANCELLED)
@@ -962,9 +962,8 @@ namespace Ellemex.DeviceManagerLibrary
                     {
                         if (FileExists(targetUri))
                         {
-                            // Note that mediaItem may be null when the copy came from the PC. That
-                            // only matters if this path is reached for a device-side target.
-                            DeleteFile(mediaItem.MediaKind, targetUri);
+                            // mediaItem is null when a copy from the PC was given none.
+                            DeleteFile(mediaItem != null ? mediaItem.MediaKind : MediaKind.Unknown, targetUri);
                         }
                     }
                     else
@@ -982,6 +981,13 @@ namespace Ellemex.DeviceManagerLibrary
                         }
                     }
                 }
+                throw;
+            }
+            catch (InvalidOperationException)
+            {
+                // An unsupported copy mode or a device that can't write comes out as
+                // OperationNotSupport.
+                throw;
             }
             catch (Exception ex)
             {

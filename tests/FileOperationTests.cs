@@ -90,9 +90,12 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             File.WriteAllBytes(source, new byte[200000]);
             string target = Path.Combine(this.host.Root, "pc", "cancelled.mp3");
 
-            device.CopyFile(new Uri("usb://stick/Card/big.mp3"), new Uri(target), null, 0, new ProgressRecorder { CancelAt = 65536 });
-
+            Assert.Equal(MediaTransferErrorCode.CopyCanceled, Code(() => device.CopyFile(new Uri("usb://stick/Card/big.mp3"), new Uri(target), null, 0, new ProgressRecorder { CancelAt = 65536 })));
             Assert.False(File.Exists(target));
+
+            Uri onDevice = new Uri("usb://stick/Card/cancelled.mp3");
+            Assert.Equal(MediaTransferErrorCode.CopyCanceled, Code(() => device.CopyFile(new Uri(source), onDevice, null, 0, new ProgressRecorder { CancelAt = 65536 })));
+            Assert.False(File.Exists(FolderDeviceConnector.GetLocalPath(onDevice)));
         }
 
         [Fact]
