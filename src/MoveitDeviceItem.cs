@@ -998,7 +998,7 @@ namespace Ellemex.DeviceManagerLibrary
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         private void StreamCopy(Uri sourceUri, Uri targetUri, INMDSProgressCallback callback)
         {
-            int readSumLength = 0;
+            long readSumLength = 0;
             string fileName = string.Empty;
             IStream sourceStream = null;
             IStream destStream = null;
@@ -1053,16 +1053,20 @@ namespace Ellemex.DeviceManagerLibrary
                             // Each pass reads up to 16384 bytes, and the native call stores the
                             // count in readLength through rlPointer. Only that many bytes are
                             // written, and the count actually written is added to the running
-                            // total.
+                            // total. A source that ends before its reported size fails the copy.
                             sourceStream.Read(buffer, STREAM_BUFFER_SIZE, rlPointer);
+                            if (readLength == 0 && readSumLength < stat.cbSize)
+                            {
+                                throw new EndOfStreamException();
+                            }
 
                             destStream.Write(buffer, readLength, wlPointer);
                             readSumLength += writeLength;
                             if (callback != null)
                             {
-                                // The total size is cast to int for the callback, so the reported
-                                // total is only exact for sources below int.MaxValue bytes.
-                                callback.Progress(readSumLength, (int)stat.cbSize, fileName, 0);
+                                // The sizes are cast to int for the callback, so the reported
+                                // values are only exact for sources below int.MaxValue bytes.
+                                callback.Progress((int)readSumLength, (int)stat.cbSize, fileName, 0);
                             }
 
                         }
@@ -1076,7 +1080,7 @@ namespace Ellemex.DeviceManagerLibrary
                         {
                             //copy failed, the target which has been copied has been deleted by native in copy failed.
                             //because resultPath has been overrided to FILE_NOT_FOUND
-                            callback.Progress(readSumLength, (int)stat.cbSize, fileName, unchecked((int)0x80040012));
+                            callback.Progress((int)readSumLength, (int)stat.cbSize, fileName, unchecked((int)0x80040012));
                         }
                     }
                 }

@@ -80,6 +80,11 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             Assert.Equal(target.AbsoluteUri, device.CopyFile(new Uri(clip), target, null, 0, progress));
             Assert.Equal(File.ReadAllBytes(clip), File.ReadAllBytes(FolderDeviceConnector.GetLocalPath(target)));
             Assert.Equal(new[] { 16384, 32768, 40000 }, progress.Steps);
+
+            string shrinking = this.PcFile("shrinking.mp4", 40000);
+            progress = new ProgressRecorder { Step = () => new FileStream(shrinking, FileMode.Truncate).Dispose() };
+            Assert.True(System.Threading.Tasks.Task.Run(() => device.CopyFile(new Uri(shrinking), new Uri(device.DeviceUri, "Main/shrinking.mp4"), null, 0, progress)).Wait(10000));
+            Assert.Equal(unchecked((int)0x80040012), progress.Result);
         }
 
         [Fact]
@@ -245,10 +250,16 @@ namespace Ellemex.DeviceManagerLibrary.Tests
 
             public int CancelAt { get; set; } = int.MaxValue;
 
+            public Action Step { get; set; }
+
+            public int Result { get; private set; }
+
             public void Progress(int done, int total, string path, int result)
             {
                 this.Steps.Add(done);
                 this.Done = done;
+                this.Result = result;
+                this.Step?.Invoke();
                 if (done >= this.CancelAt)
                 {
                     throw new COMException("Cancelled by the user.", unchecked((int)0x80042232));
