@@ -867,7 +867,7 @@ namespace Ellemex.DeviceManagerLibrary
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this.DeviceUri == null ? 0 : this.DeviceUri.GetHashCode();
         }
         #endregion
 

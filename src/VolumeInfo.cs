@@ -131,7 +131,7 @@ namespace Ellemex.DeviceManagerLibrary
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this.Uri == null ? 0 : this.Uri.GetHashCode();
         }
 
         /// <summary>

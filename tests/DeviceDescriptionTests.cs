@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -139,6 +140,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             Assert.False(volume.Equals((object)null));
             Assert.False(volume.Equals("usb://stick/Card/"));
             Assert.Throws<ArgumentNullException>(() => volume.Equals((VolumeInfo)null));
+            Assert.Single(new HashSet<VolumeInfo> { volume, new VolumeInfo { Uri = new Uri("usb://stick/Card/") } });
             string changed = null;
             volume.PropertyChanged += (sender, e) => changed = e.PropertyName;
             volume.VolumeCapacityDescription = "25 of 100";

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DeviceConnectorLib;
@@ -128,6 +129,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         {
             DeviceItem stick = DeviceHost.Device("usb://stick/");
             Assert.Same(stick, DeviceManager.Instance.GetConnectedDevice(new Uri("usb://stick/Main/Music/a.mp3")));
+            Assert.Single(new HashSet<DeviceItem> { stick, new MoveitDeviceItem(stick.DeviceUri) });
             Assert.Null(DeviceManager.Instance.GetConnectedDevice(new Uri(Path.GetTempPath())));
             Assert.Equal(new Uri("usb://stick/"), DeviceManager.GetRootUri(new Uri("usb://stick/Main/Music/")));
             Assert.True(DeviceManager.IsNCDevice(new Uri("nc://MyNeroCloudStorage/")));
