@@ -931,8 +931,13 @@ namespace Ellemex.DeviceManagerLibrary
             }
             else if (e.OldDevice != null)
             {
-                // The device is looked up by the old device URI before removal.
+                // The device is looked up by the old device URI before removal. One that is no
+                // longer listed, as after an eject, was already reported removed.
                 DeviceItem device = GetDeviceByUri(e.OldDevice.DeviceUri);
+                if (device == null)
+                {
+                    return;
+                }
                 lock (devicesLock)
                 {
                     devices.Remove(device);

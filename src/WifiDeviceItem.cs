@@ -339,10 +339,10 @@ namespace Ellemex.DeviceManagerLibrary
             // The failure reason is cleared first, so a reason left over from an earlier attempt
             // on the same path cannot be reported for this one.
             airBurnDevice.DataTransferFailureReason[sourcePath] = string.Empty;
-            airBurnDevice.WriteFile(type, sourcePath, modificationDate);
-            // The handler is attached after WriteFile is called. Every exit from the loop below
-            // detaches it again, so it is never attached twice.
+            // The handler is attached before WriteFile is called, so a transfer that ends at once
+            // is still seen. Every exit from the loop below detaches it again.
             airBurnDevice.TransferStateChanged += airBurnDevice_TransferStateChanged;
+            airBurnDevice.WriteFile(type, sourcePath, modificationDate);
 
             while (true)
             {

@@ -42,6 +42,7 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             Assert.Same(device.Volumes[0], device.CurrentVolumeInfo);
 
             AirBurnServer.Instance.AnnounceDeparture(phone);
+            AirBurnServer.Instance.AnnounceDeparture(phone);
             Assert.Null(DeviceManager.Instance.GetConnectedDevice(phone.DeviceUri));
             Assert.Equal(
                 new[] { NMDevS_EVENT_TYPE.enDeviceLoggedIn, NMDevS_EVENT_TYPE.enDeviceMediaInserted, NMDevS_EVENT_TYPE.enDeviceMediaInserted, NMDevS_EVENT_TYPE.enDeviceRemoved },
