@@ -101,10 +101,9 @@ namespace Ellemex.DeviceManagerLibrary
 
             protected set
             {
-                // Null never replaces a recorded volume, and assigning the same value again raises
-                // no notification.
-                if (value != null &&
-                    maxFlashFreeSpaceVolumeInfo != value)
+                // Null clears the recorded volume, and assigning the same value again raises no
+                // notification.
+                if (maxFlashFreeSpaceVolumeInfo != value)
                 {
                     maxFlashFreeSpaceVolumeInfo = value;
                     ReportPropertyChanged("MaxFlashFreeSpaceVolumeInfo");
@@ -129,10 +128,8 @@ namespace Ellemex.DeviceManagerLibrary
 
             protected set
             {
-                // Same rule as the flash volume: null is ignored and an unchanged value is not
-                // reported.
-                if (value != null &&
-                    maxMemoryFreeSpaceVolumeInfo != value)
+                // Same rule as the flash volume: an unchanged value is not reported.
+                if (maxMemoryFreeSpaceVolumeInfo != value)
                 {
                     maxMemoryFreeSpaceVolumeInfo = value;
                     ReportPropertyChanged("MaxMemoryFreeSpaceVolumeInfo");

@@ -407,6 +407,9 @@ namespace Ellemex.DeviceManagerLibrary
             {
                 long maxFlashVolumeFreeSpace = 0;
                 long maxMemoryVolumeFreeSpace = 0;
+                // The maxima are picked afresh, so a volume that is gone is no longer one of them.
+                VolumeInfo maxFlashVolume = null;
+                VolumeInfo maxMemoryVolume = null;
                 // FreeSpace is the sum over all volumes, not the largest single volume. If
                 // anything throws it is reset to 0, and a change notification is raised in both
                 // cases.
@@ -420,19 +423,21 @@ namespace Ellemex.DeviceManagerLibrary
                     if (volume.VolumeInfoType == NMDevVolumeType.NMDevVolume_HardDisk && maxFlashVolumeFreeSpace <= volume.FreeSpace)
                     {
                         maxFlashVolumeFreeSpace = volume.FreeSpace;
-                        MaxFlashFreeSpaceVolumeInfo = volume;
+                        maxFlashVolume = volume;
                         Trace.Assert(maxFlashVolumeFreeSpace != 0);
                     }
 
                     if (volume.VolumeInfoType == NMDevVolumeType.NMDevVolume_Internal_Flash && maxMemoryVolumeFreeSpace <= volume.FreeSpace)
                     {
                         maxMemoryVolumeFreeSpace = volume.FreeSpace;
-                        MaxMemoryFreeSpaceVolumeInfo = volume;
+                        maxMemoryVolume = volume;
                         Trace.Assert(maxMemoryVolumeFreeSpace != 0);
                     }
 
                     FreeSpace += volume.FreeSpace;
                 }
+                MaxFlashFreeSpaceVolumeInfo = maxFlashVolume;
+                MaxMemoryFreeSpaceVolumeInfo = maxMemoryVolume;
             }
             catch (Exception ex)
             {
@@ -557,6 +562,7 @@ namespace Ellemex.DeviceManagerLibrary
 
                     // The flag is set when internal flash coexists with at least one other kind of
                     // volume.
+                    HasMultipleKindVolumes = false;
                     if (volumes.Count > 0 && HasFixedMemory)
                     {
                         foreach (var volume in volumes)
@@ -1966,7 +1972,7 @@ namespace Ellemex.DeviceManagerLibrary
                                         // Uri equality, and carriers with no matching entry are
                                         // skipped without adding anything new.
                                         var volume = (from item in volumes
-                                                      where item.Uri == new Uri(dataCarInfo.GetUri())
+                                                      where item.Uri == new Uri(dataCarInfo.GetUri().AddTrailingAltDirectorySeparator())
                                                       select item).FirstOrDefault();
 
                                         if (volume != null)

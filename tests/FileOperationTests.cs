@@ -158,7 +158,8 @@ namespace Ellemex.DeviceManagerLibrary.Tests
         {
             Uri uri = DeviceHost.AddStick();
             DeviceItem device = DeviceHost.Connect(uri);
-            DeviceHost.SetVolumes(uri, "<Volume Folder='Main' Type='NMDevVolume_HardDisk' Total='1000' Free='100' /><Volume Folder='Card' Type='NMDevVolume_HardDisk' Total='3000' Free='2500' />");
+            const string Main = "<Volume Folder='Main' Type='NMDevVolume_HardDisk' Total='1000' Free='100' />";
+            DeviceHost.SetVolumes(uri, Main + "<Volume Folder='Card' Type='NMDevVolume_HardDisk' Total='3000' Free='2500' />");
 
             device.UpdateVolumeSpace();
             Assert.Equal(1, device.VolumeCount);
@@ -168,6 +169,12 @@ namespace Ellemex.DeviceManagerLibrary.Tests
             Assert.Equal(2600, device.FreeSpace);
             Assert.Equal(4000, device.TotalSpace);
             Assert.Equal("Card", device.CurrentVolumeInfo.Uri.Segments[1].TrimEnd('/'));
+            DeviceHost.SetVolumes(uri, Main + "<Volume Folder='Card' Type='NMDevVolume_HardDisk' Total='3000' Free='2000' />");
+            device.UpdateVolumeSpace();
+            Assert.Equal(2100, device.FreeSpace);
+            DeviceHost.SetVolumes(uri, Main.Replace("HardDisk", "Internal_Flash"));
+            device.EvaluateVolumeInfo();
+            Assert.Equal("Main", device.CurrentVolumeInfo.Uri.Segments[1].TrimEnd('/'));
 
             string file = FolderDeviceConnector.GetLocalPath(uri) + "/" + FolderDeviceConnector.DescriptionFileName;
             XElement description = XElement.Load(file);
