@@ -204,7 +204,7 @@ namespace Ellemex.DeviceManagerLibrary
                         // had.
                         if (Olymp.Sdk.Properties.CommonSettings.Instance.SupportShowAppleDevice == 0)
                         {
-                            if (TypeId.StartsWith("VID_05ac", StringComparison.OrdinalIgnoreCase))
+                            if (TypeId != null && TypeId.StartsWith("VID_05ac", StringComparison.OrdinalIgnoreCase))
                             {
                                 DeviceType = DeviceType.AppleDevice;
                             }
@@ -234,8 +234,8 @@ namespace Ellemex.DeviceManagerLibrary
                             // because of the ordering built in CalculateVolumeSpace.
                             InternalCurrentVolumeInfo = volumes[0];
                             // Initialization counts as successful only when at least one volume
-                            // was found. A device with no reported volumes makes InitDeviceItem
-                            // retry.
+                            // was found and nothing below throws. A device with no reported
+                            // volumes makes InitDeviceItem retry.
                             isInit = true;
                         }
 
@@ -326,6 +326,7 @@ namespace Ellemex.DeviceManagerLibrary
             catch (Exception ex)
             {
                 MHStackTrace.Instance.Trace(ex);
+                isInit = false;
             }
             finally
             {
