@@ -32,8 +32,8 @@ namespace Ellemex.DeviceManagerLibrary
         private readonly List<Uri> volumesUri = new List<Uri>();
         private readonly DeviceFileMonitor deviceFileMonitor;
         /// <summary>
-        /// Set by StopScanningOnDevice so that the next queue advance removes that device instead
-        /// of the head.
+        /// Set by StopScanningOnDevice for the device at the head of the queue, so that the next
+        /// queue advance removes that device.
         /// </summary>
         private DeviceItem scanningDevice;
 
@@ -356,9 +356,20 @@ namespace Ellemex.DeviceManagerLibrary
             var scannerTasks = ActiveTasks.OfType<ScanningTask>().Where(task => task.Drive != null
                     && deviceVolume.Any(volume => string.Compare(volume.Uri.AbsoluteUri, task.Drive.DriveName, StringComparison.OrdinalIgnoreCase) == 0));
 
-            // Marks the device so the next queue advance removes it rather than the head of the
-            // queue.
-            scanningDevice = device;
+            // Marks the device being scanned, at the head of the queue, so the next queue advance
+            // removes it. A device that still waits in the queue is simply dropped from it.
+            lock (this.devicesToScan)
+            {
+                int index = this.devicesToScan.IndexOf(device);
+                if (index == 0)
+                {
+                    scanningDevice = device;
+                }
+                else if (index > 0)
+                {
+                    this.devicesToScan.RemoveAt(index);
+                }
+            }
 
             foreach (var scannerTask in scannerTasks)
             {
@@ -454,7 +465,7 @@ namespace Ellemex.DeviceManagerLibrary
 
         /// <summary>
         /// Scans chosen folders of a device, skipping folders without a drive name. Each folder is
-        /// recorded in volumesUri before its drive is obtained.
+        /// recorded in volumesUri once its drive is obtained.
         /// </summary>
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         public void AddIndexFolders(IList<Uri> foldersUri, DeviceItem deviceItem)
@@ -476,12 +487,13 @@ namespace Ellemex.DeviceManagerLibrary
 
                         if (!string.IsNullOrEmpty(driveName))
                         {
-                            this.volumesUri.Add(folder);
                             var drive = mediaLibrary.ForceDrive(driveName, (deviceItem.DeviceType != DeviceType.DataDisc) && !deviceItem.IsUSBDevice);
                             if (drive == null)
                             {
                                 continue;
                             }
+
+                            this.volumesUri.Add(folder);
 
                             drive.IsSlowDevice = deviceItem.IsSlowDevice;
                             this.StartTask(new FileScannerTask(
@@ -537,6 +549,10 @@ namespace Ellemex.DeviceManagerLibrary
                        foreach (var folder in foldersUri)
                        {
                            var drive = mediaLibrary.ForceDrive(driveName, (deviceItem.DeviceType != DeviceType.DataDisc) && !deviceItem.IsUSBDevice);
+                           if (drive == null)
+                           {
+                               continue;
+                           }
                            var folderName = LibraryPathHelper.GetFolderNamePart(driveName, folder);
                            // Every indexed folder under each given folder, found recursively, is
                            // deleted from the library.

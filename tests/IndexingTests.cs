@@ -114,6 +114,25 @@ namespace Ellemex.DeviceManagerLibrary.Tests
                 System.Windows.Threading.DispatcherPriority.Normal);
             Assert.Equal(new[] { false, true }, inScan);
             WaitUntilScanned(next);
+
+            AirBurnDevice phone = new AirBurnDevice(new Uri("wifi://head/"), "head-1", "Head", 1102);
+            AirBurnServer.Instance.AnnounceDevice(phone);
+            AirBurnServer.Instance.AnnounceStorage(phone, new Storage("Card", Path.Combine(this.host.Root, "airburn", "head"), 1000));
+            Directory.CreateDirectory(phone.Storages[0].Folder);
+            DeviceItem head = DeviceManager.Instance.GetConnectedDevice(phone.DeviceUri);
+            DeviceItem waiting = DeviceHost.Connect(DeviceHost.AddStick());
+            Library.Invoke(
+                () =>
+                {
+                    Manager.StartScanning(head);
+                    Manager.StartScanning(waiting);
+                    Manager.StopScanningOnDevice(waiting);
+                },
+                System.Windows.Threading.DispatcherPriority.Normal);
+            WaitUntilScanned(head, waiting);
+            Assert.Equal(1, phone.Received.Count(line => line == "Browse"));
+            Assert.Empty(Files(waiting.Volumes[0].Uri));
+            AirBurnServer.Instance.AnnounceDeparture(phone);
         }
 
         [Fact]
