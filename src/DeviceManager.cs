@@ -357,7 +357,12 @@ namespace Ellemex.DeviceManagerLibrary
                 return;
             }
 
-            foreach (var device in devices.ToList())
+            List<DeviceItem> snapshot;
+            lock (devicesLock)
+            {
+                snapshot = devices.ToList();
+            }
+            foreach (var device in snapshot)
             {
                 var _deviceUri = device.DeviceUri;
                 if (!_deviceUri.Equals(deviceUri) && _deviceUri.Host.Equals(deviceUri.Host, StringComparison.CurrentCultureIgnoreCase))
@@ -441,12 +446,14 @@ namespace Ellemex.DeviceManagerLibrary
                     INMDSDirEntrySourceInfo source = UriAccessFactory.GetAccessorForId<INMDSDirEntrySourceInfo>(directory, enumeration.GetCurrent());
 
                     ReportDeviceConnectedEvent(new Uri(source.GetUri()));
+                    Marshal.ReleaseComObject(source);
 
                     if (SimpleTaskThreadPool.IsApplicationClosing)
                     {
                         break;
                     }
                 }
+                Marshal.ReleaseComObject(enumeration);
                 Trace.TraceInformation("Process Schema finish");
             }
             catch (Exception e)
@@ -754,7 +761,17 @@ namespace Ellemex.DeviceManagerLibrary
                     var createdByToolInfo = UriAccessFactory.OpenUriAs<INMDSDirEntryBasicInfo>(uri);                    
                     // Bit 1 of the attributes returned by the connector decides existence here; a
                     // null accessor or any exception counts as not existing.
-                    return ( (createdByToolInfo != null) && ((createdByToolInfo.GetAttributes() & 1) != 0));
+                    try
+                    {
+                        return ( (createdByToolInfo != null) && ((createdByToolInfo.GetAttributes() & 1) != 0));
+                    }
+                    finally
+                    {
+                        if (createdByToolInfo != null)
+                        {
+                            Marshal.ReleaseComObject(createdByToolInfo);
+                        }
+                    }
                 }
                 catch (Exception e)
                 {

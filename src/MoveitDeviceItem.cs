@@ -2039,13 +2039,14 @@ namespace Ellemex.DeviceManagerLibrary
                 if (volume != null)
                 {
                     INMDSDirectory directory = null;
+                    INMCFStringEnumerator enumerator = null;
                     try
                     {
                         directory = UriAccessFactory.OpenUriAs<INMDSDirectory>(volume.Uri);
                         // A volume returns true as soon as it holds any real file or any folder
                         // not named like the DCIM folder, compared case-insensitively. Volumes
                         // that throw are skipped.
-                        var enumerator = directory.EnumChildrenIds(0);
+                        enumerator = directory.EnumChildrenIds(0);
                         while (enumerator.MoveNext())
                         {
                             string id = enumerator.GetCurrent();
@@ -2060,6 +2061,7 @@ namespace Ellemex.DeviceManagerLibrary
                                         if (entryDir != null)
                                         {
                                             string name = entryDir.GetDisplayNameForId(id, 0);
+                                            Marshal.ReleaseComObject(entryDir);
                                             if (string.Compare(name, DeviceManager.DCIMFolderName, StringComparison.OrdinalIgnoreCase) != 0)
                                             {
                                                 return true;
@@ -2085,10 +2087,6 @@ namespace Ellemex.DeviceManagerLibrary
                                 }
                             }
                         }
-                        if (enumerator != null)
-                        {
-                            Marshal.ReleaseComObject(enumerator);
-                        }
                     }
                     catch (Exception ex)
                     {
@@ -2097,6 +2095,10 @@ namespace Ellemex.DeviceManagerLibrary
                     }
                     finally
                     {
+                        if (enumerator != null)
+                        {
+                            Marshal.ReleaseComObject(enumerator);
+                        }
                         if (directory != null)
                         {
                             Marshal.ReleaseComObject(directory);
@@ -2204,6 +2206,7 @@ namespace Ellemex.DeviceManagerLibrary
                                 INMDSDirEntrySourceInfo entrySourceInfo = UriAccessFactory.GetAccessorForId<INMDSDirEntrySourceInfo>(directory, id);
 
                                 string entrySource = entrySourceInfo.GetUri();
+                                Marshal.ReleaseComObject(entrySourceInfo);
                                 found = (!string.IsNullOrEmpty(entrySource));
                             }
                         }
