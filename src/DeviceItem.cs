@@ -276,7 +276,7 @@ namespace Ellemex.DeviceManagerLibrary
             {
                 // This is null when FileSystemOperations is null or does not implement the second
                 // interface. Callers must check before use.
-                return ((this.FileSystemOperations as NMDataServicesLib.INMDSFileSystemOperations2));
+                return this.FileSystemOperations as NMDataServicesLib.INMDSFileSystemOperations2;
             }
         }
 
@@ -647,7 +647,7 @@ namespace Ellemex.DeviceManagerLibrary
             get
             {
                 // Either direction of file-system copy is enough.
-                return CanSupportCopyToLocalFSOperation || CanSupportCopyToFileSysOperation; ;
+                return CanSupportCopyToLocalFSOperation || CanSupportCopyToFileSysOperation;
             }
         }
 
@@ -711,7 +711,7 @@ namespace Ellemex.DeviceManagerLibrary
             // This is true when any of the checked bits is set, not all of them. For example, bits
             // 0b0101 with checkedBits 0b0110 gives true. The callers here pass single flags, where
             // "any" and "all" agree.
-            return (bits & checkedBits) != 0; ;
+            return (bits & checkedBits) != 0;
         }
 
         /// <summary>

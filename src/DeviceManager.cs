@@ -509,11 +509,11 @@ namespace Ellemex.DeviceManagerLibrary
             {
                 try
                 {
-                    INMDevSShutdown shtudown = UriAccessFactory.OpenUriAs<INMDevSShutdown>(new Uri(schema));
-                    if (shtudown != null)
+                    INMDevSShutdown shutdown = UriAccessFactory.OpenUriAs<INMDevSShutdown>(new Uri(schema));
+                    if (shutdown != null)
                     {
-                        shtudown.CloseDevices();
-                        Marshal.FinalReleaseComObject(shtudown);
+                        shutdown.CloseDevices();
+                        Marshal.FinalReleaseComObject(shutdown);
                     }
                 }
                 catch (Exception e)
@@ -582,7 +582,7 @@ namespace Ellemex.DeviceManagerLibrary
                     directory = UriAccessFactory.OpenUriAs<INMDSDirectory>(deviceUri);
                     if (directory != null)
                     {
-                        DeviceChangedEventArgs argments = new DeviceChangedEventArgs
+                        DeviceChangedEventArgs arguments = new DeviceChangedEventArgs
                         {
                             DeviceState = NMDevS_EVENT_TYPE.enDeviceLoggedIn,
                             DeviceUri = deviceUri,
@@ -590,7 +590,7 @@ namespace Ellemex.DeviceManagerLibrary
                             IsConnectedAtStartup = true,
                         };
 
-                        deviceWatcher_DeviceChanged(this, argments);
+                        deviceWatcher_DeviceChanged(this, arguments);
                     }
                 }
             }
@@ -699,7 +699,7 @@ namespace Ellemex.DeviceManagerLibrary
         #region Call Back Handler
         void fileWatcher_FileChanged(object sender, FileChangedEventArgs e)
         {
-            bool isListZero = false;
+            bool isPathExisting = false;
 
             // enFileChanged and enDirNameTooLong mark the path in the MoveitDeviceItem path
             // dictionary with true; enFileCreated, enFileRemoved and any other state mark it
@@ -708,18 +708,18 @@ namespace Ellemex.DeviceManagerLibrary
             {
                 case NMDevS_EVENT_TYPE.enFileChanged:
                     ReportFileChanged(e);
-                    isListZero = true;
+                    isPathExisting = true;
                     break;
                 case NMDevS_EVENT_TYPE.enDirNameTooLong:
-                    isListZero = true;
+                    isPathExisting = true;
                     break;
                 case NMDevS_EVENT_TYPE.enFileCreated:
                 case NMDevS_EVENT_TYPE.enFileRemoved:
-                    isListZero = false;
+                    isPathExisting = false;
                     break;
             }
 
-            if (isListZero)
+            if (isPathExisting)
             {
                 if (FileExists(new Uri(e.FilePath)))
                 {
@@ -758,18 +758,18 @@ namespace Ellemex.DeviceManagerLibrary
                     {
                         return File.Exists(uri.LocalPath);
                     }
-                    var createdByToolInfo = UriAccessFactory.OpenUriAs<INMDSDirEntryBasicInfo>(uri);                    
-                    // Bit 1 of the attributes returned by the connector decides existence here; a
+                    var entryBasicInfo = UriAccessFactory.OpenUriAs<INMDSDirEntryBasicInfo>(uri);                    
+                    // The actual-file attribute from the connector decides existence here; a
                     // null accessor or any exception counts as not existing.
                     try
                     {
-                        return ( (createdByToolInfo != null) && ((createdByToolInfo.GetAttributes() & 1) != 0));
+                        return (entryBasicInfo != null) && ((entryBasicInfo.GetAttributes() & (int)NMDevS_DirEntryAttributes.NMDevS_DEA_ActualFile) != 0);
                     }
                     finally
                     {
-                        if (createdByToolInfo != null)
+                        if (entryBasicInfo != null)
                         {
-                            Marshal.ReleaseComObject(createdByToolInfo);
+                            Marshal.ReleaseComObject(entryBasicInfo);
                         }
                     }
                 }
@@ -784,7 +784,7 @@ namespace Ellemex.DeviceManagerLibrary
 
         void deviceWatcher_DeviceChanged(object sender, DeviceChangedEventArgs e)
         {
-            var isDeviecUpdated = false;
+            var isDeviceUpdated = false;
             switch (e.DeviceState)
             {
                 case NMDevS_EVENT_TYPE.enDeviceLoggedIn:
@@ -797,13 +797,13 @@ namespace Ellemex.DeviceManagerLibrary
                     // insert the same URI twice.
                     lock (deviceUpdateLock)
                     {
-                        isDeviecUpdated = InsertConnectedDevice(e.DeviceUri, isVirtual, e.IsConnectedAtStartup);
+                        isDeviceUpdated = InsertConnectedDevice(e.DeviceUri, isVirtual, e.IsConnectedAtStartup);
                     }
                     break;
                 case NMDevS_EVENT_TYPE.enDeviceRemoved:
                     lock (deviceUpdateLock)
                     {
-                        isDeviecUpdated = RemoveDisconnectedDevice(e.DeviceUri);
+                        isDeviceUpdated = RemoveDisconnectedDevice(e.DeviceUri);
                     }
                     break;
                 case NMDevS_EVENT_TYPE.enDeviceMediaInserted:
@@ -813,13 +813,13 @@ namespace Ellemex.DeviceManagerLibrary
                         if (device != null)
                         {
                             device.EvaluateVolumeInfo();
-                            isDeviecUpdated = true;
+                            isDeviceUpdated = true;
                         }
                         else
                         {
                             // A media insert for a URI not yet listed is treated as a new
                             // connection and adds the device.
-                            isDeviecUpdated = InsertConnectedDevice(e.DeviceUri, false, e.IsConnectedAtStartup);
+                            isDeviceUpdated = InsertConnectedDevice(e.DeviceUri, false, e.IsConnectedAtStartup);
                         }
                     }
                     break;
@@ -830,7 +830,7 @@ namespace Ellemex.DeviceManagerLibrary
                         if (device != null)
                         {
                             device.EvaluateVolumeInfo();
-                            isDeviecUpdated = true;
+                            isDeviceUpdated = true;
                         }
                     }
                     break;
@@ -842,13 +842,13 @@ namespace Ellemex.DeviceManagerLibrary
                         {
                             device.EvaluateVolumeInfo();
                             // A USB device whose last volume is gone is dropped from the list, but
-                            // isDeviecUpdated still reports the event as MediaRemoved rather than
+                            // isDeviceUpdated still reports the event as MediaRemoved rather than
                             // as a removal.
                             if (device.IsUSBDevice && (device.VolumeCount <= 0))
                             {
                                 RemoveDisconnectedDevice(e.DeviceUri);
                             }
-                            isDeviecUpdated = true;
+                            isDeviceUpdated = true;
                         }
                     }
                     break;
@@ -858,7 +858,7 @@ namespace Ellemex.DeviceManagerLibrary
 
             }
 
-            if (isDeviecUpdated)
+            if (isDeviceUpdated)
             {
                 if (e.DeviceUri.AbsoluteUri.StartsWith(DCIMFolderName, StringComparison.OrdinalIgnoreCase)
                     && e.DeviceState == NMDevS_EVENT_TYPE.enDeviceLoggedIn)   // Update DCIM root URI
