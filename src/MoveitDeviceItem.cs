@@ -465,8 +465,8 @@ namespace Ellemex.DeviceManagerLibrary
                     // VolumeCount never see a half-built list.
                     volumes.Clear();
 
-                    Collection<VolumeInfo> fixRemovelbeVolumes = new Collection<VolumeInfo>();
-                    Collection<VolumeInfo> removeableVolumes = new Collection<VolumeInfo>();
+                    Collection<VolumeInfo> fixedVolumes = new Collection<VolumeInfo>();
+                    Collection<VolumeInfo> removableVolumes = new Collection<VolumeInfo>();
                     while (enumerator.MoveNext())
                     {
                         dataCarrierInfo = enumerator.GetCurrent() as INMDevSDataCarrierInfo2;
@@ -488,15 +488,15 @@ namespace Ellemex.DeviceManagerLibrary
                                 volume.VolumeDisplayName = description;
                             }
 
-                            int taha;
-                            int tahm;
-                            dataCarrierInfo.GetRemainingSpace(out taha, out tahm);
+                            int blockSize;
+                            int blockCount;
+                            dataCarrierInfo.GetRemainingSpace(out blockSize, out blockCount);
                             // The two values are widened to long before multiplying so the product
                             // cannot overflow an int. For example, 4096 and 1,000,000 give
                             // 4,096,000,000 bytes, which is more than int.MaxValue.
-                            volume.FreeSpace = Convert.ToInt64(taha) * Convert.ToInt64(tahm);
-                            dataCarrierInfo.GetTotalSpace(out taha, out tahm);
-                            volume.TotalSpace = Convert.ToInt64(taha) * Convert.ToInt64(tahm);
+                            volume.FreeSpace = Convert.ToInt64(blockSize) * Convert.ToInt64(blockCount);
+                            dataCarrierInfo.GetTotalSpace(out blockSize, out blockCount);
+                            volume.TotalSpace = Convert.ToInt64(blockSize) * Convert.ToInt64(blockCount);
 
                             // Volumes reporting no total space are dropped unless their URI starts
                             // with "wia". Those are kept regardless of size.
@@ -519,11 +519,11 @@ namespace Ellemex.DeviceManagerLibrary
                                 volume.IsDeviceFixedMemory = volumeType == NMDevVolumeType.NMDevVolume_Internal_Flash;
                                 if (volume.IsDeviceFixedMemory)
                                 {
-                                    fixRemovelbeVolumes.Add(volume);
+                                    fixedVolumes.Add(volume);
                                 }
                                 else
                                 {
-                                    removeableVolumes.Add(volume);
+                                    removableVolumes.Add(volume);
                                 }
                             }
 
@@ -538,20 +538,20 @@ namespace Ellemex.DeviceManagerLibrary
                     // Fixed (internal-flash) volumes come first and removable volumes second, each
                     // ordered by total space with the largest first. For example, flash volumes of
                     // 8 GB and 16 GB and a 32 GB card end up as 16 GB, 8 GB, 32 GB.
-                    var fixVolumes = from item in fixRemovelbeVolumes
+                    var sortedFixedVolumes = from item in fixedVolumes
                                      orderby item.TotalSpace descending
                                      select item;
 
-                    var removaleVolumes = from item in removeableVolumes
+                    var sortedRemovableVolumes = from item in removableVolumes
                                           orderby item.TotalSpace descending
                                           select item;
 
-                    foreach (var volume in fixVolumes)
+                    foreach (var volume in sortedFixedVolumes)
                     {
                         volumes.Add(volume);
                     }
 
-                    foreach (var volume in removaleVolumes)
+                    foreach (var volume in sortedRemovableVolumes)
                     {
                         volumes.Add(volume);
                     }
@@ -933,7 +933,6 @@ namespace Ellemex.DeviceManagerLibrary
                 INMDSProgressCallback callback, ref string resultPath, bool isUseStreamCopy)
         {
             Trace.Assert(!(sourceUri.Scheme == Uri.UriSchemeFile && targetUri.Scheme == Uri.UriSchemeFile));
-            Trace.Assert(!(sourceUri.Scheme == Uri.UriSchemeFile && targetUri.Scheme == Uri.UriSchemeFile));
 
             try
             {
@@ -1009,8 +1008,8 @@ namespace Ellemex.DeviceManagerLibrary
             string fileName = string.Empty;
             IStream sourceStream = null;
             IStream destStream = null;
-            INMDSCreateStream streamCreater = null;
-            INMDSCreateStream streamTargetCreater = null;
+            INMDSCreateStream streamCreator = null;
+            INMDSCreateStream streamTargetCreator = null;
 
             // The buffer length is passed to IStream.Read as the requested count.
             const int STREAM_BUFFER_SIZE = 16384; // must be <short.MaxValue
@@ -1025,16 +1024,16 @@ namespace Ellemex.DeviceManagerLibrary
                     }
                 }
 
-                streamCreater = UriAccessFactory.OpenUriAs<INMDSCreateStream>(sourceUri);
-                if (streamCreater != null)
+                streamCreator = UriAccessFactory.OpenUriAs<INMDSCreateStream>(sourceUri);
+                if (streamCreator != null)
                 {
-                    sourceStream = streamCreater.CreateStream();
+                    sourceStream = streamCreator.CreateStream();
                 }
 
-                streamTargetCreater = UriAccessFactory.OpenUriAs<INMDSCreateStream>(targetUri);
-                if (streamTargetCreater != null)
+                streamTargetCreator = UriAccessFactory.OpenUriAs<INMDSCreateStream>(targetUri);
+                if (streamTargetCreator != null)
                 {
-                    destStream = streamTargetCreater.CreateStreamEx((int)NMDevS_CreateStreamFlags.NMDevS_CSF_WriteAccess, 0);
+                    destStream = streamTargetCreator.CreateStreamEx((int)NMDevS_CreateStreamFlags.NMDevS_CSF_WriteAccess, 0);
                 }
                 // The unsafe block is needed so the addresses of the local counters can be handed
                 // to the IStream calls as out-count pointers. The locals stay pinned because they
@@ -1047,8 +1046,8 @@ namespace Ellemex.DeviceManagerLibrary
 
                     int readLength = 0;
                     int writeLength = 0;
-                    IntPtr rlPointer = new IntPtr(&readLength);
-                    IntPtr wlPointer = new IntPtr(&writeLength);
+                    IntPtr readLengthPointer = new IntPtr(&readLength);
+                    IntPtr writeLengthPointer = new IntPtr(&writeLength);
 
                     byte[] buffer = new byte[STREAM_BUFFER_SIZE];
                     fileName = sourceUri.ToString();
@@ -1058,16 +1057,16 @@ namespace Ellemex.DeviceManagerLibrary
                         do
                         {
                             // Each pass reads up to 16384 bytes, and the native call stores the
-                            // count in readLength through rlPointer. Only that many bytes are
-                            // written, and the count actually written is added to the running
+                            // count in readLength through readLengthPointer. Only that many bytes
+                            // are written, and the count actually written is added to the running
                             // total. A source that ends before its reported size fails the copy.
-                            sourceStream.Read(buffer, STREAM_BUFFER_SIZE, rlPointer);
+                            sourceStream.Read(buffer, STREAM_BUFFER_SIZE, readLengthPointer);
                             if (readLength == 0 && readSumLength < stat.cbSize)
                             {
                                 throw new EndOfStreamException();
                             }
 
-                            destStream.Write(buffer, readLength, wlPointer);
+                            destStream.Write(buffer, readLength, writeLengthPointer);
                             readSumLength += writeLength;
                             if (callback != null)
                             {
@@ -1098,14 +1097,14 @@ namespace Ellemex.DeviceManagerLibrary
             }
             finally
             {
-                if (streamCreater != null)
+                if (streamCreator != null)
                 {
-                    Marshal.ReleaseComObject(streamCreater);
+                    Marshal.ReleaseComObject(streamCreator);
                 }
 
-                if (streamTargetCreater != null)
+                if (streamTargetCreator != null)
                 {
-                    Marshal.FinalReleaseComObject(streamTargetCreater);
+                    Marshal.FinalReleaseComObject(streamTargetCreator);
                 }
 
                 if (sourceStream != null)
@@ -1176,7 +1175,7 @@ namespace Ellemex.DeviceManagerLibrary
         }
 
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
-        private bool RealCreateFolder(string FolderPath)
+        private bool RealCreateFolder(string folderPath)
         {
             if (!IsDeviceConnected(this))
             {
@@ -1185,7 +1184,7 @@ namespace Ellemex.DeviceManagerLibrary
 
             // The trailing '/' is removed because the native create call is given the folder path
             // without a separator.
-            FolderPath = FolderPath.TrimEnd(Path.AltDirectorySeparatorChar);
+            folderPath = folderPath.TrimEnd(Path.AltDirectorySeparatorChar);
 
             // When the device may rename the created directory, the extended call is used with the
             // ignore-result flag. The returned name is discarded and success is assumed if no
@@ -1193,14 +1192,14 @@ namespace Ellemex.DeviceManagerLibrary
             if (DirectoryNameMayDiffer && FileSystemOperations2 != null)
             {
                 string resultPath = string.Empty;
-                FileSystemOperations2.CreateDirectoryEx(null, FolderPath,
+                FileSystemOperations2.CreateDirectoryEx(null, folderPath,
                               (int)NMDevS_CreateDirectoryFlags.NMDevS_CDF_IgnoreResultName, ref resultPath);
                 return true;
             }
 
             try
             {
-                FileSystemOperations.CreateDirectory(null, FolderPath, 0);
+                FileSystemOperations.CreateDirectory(null, folderPath, 0);
                 return true;
             }
             catch (Exception ex)
@@ -1210,25 +1209,25 @@ namespace Ellemex.DeviceManagerLibrary
             }
         }
 
-        private bool CheckAndCreateFolder(Uri FolderPath)
+        private bool CheckAndCreateFolder(Uri folderUri)
         {
             bool result; 
             // The existence check runs before taking the lock; FolderExists takes the same lock
             // itself.
-            if (!FolderExists(FolderPath))
+            if (!FolderExists(folderUri))
             {
                 // The check and the creation are done under the shared cache lock so the cached
                 // result is written right after the native call.
                 lock (lockDictionary)
                 {
-                    result = RealCreateFolder(FolderPath.AbsoluteUri);
-                    if (fileAndFolderPathDictionary.ContainsKey(FolderPath.OriginalString))
+                    result = RealCreateFolder(folderUri.AbsoluteUri);
+                    if (fileAndFolderPathDictionary.ContainsKey(folderUri.OriginalString))
                     {
-                        fileAndFolderPathDictionary[FolderPath.OriginalString] = result;
+                        fileAndFolderPathDictionary[folderUri.OriginalString] = result;
                     }
                     else
                     {
-                        fileAndFolderPathDictionary.Add(FolderPath.OriginalString, result);
+                        fileAndFolderPathDictionary.Add(folderUri.OriginalString, result);
                     }
                 }
             }
@@ -1243,13 +1242,13 @@ namespace Ellemex.DeviceManagerLibrary
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         private bool GetStreamCreatingCapability()
         {
-            INMDSCreateStream streamCreater = null;
+            INMDSCreateStream streamCreator = null;
             bool canCreateStream = false;
 
             try
             {
-                streamCreater = UriAccessFactory.OpenUriAs<INMDSCreateStream>(DeviceUri);
-                if (streamCreater != null)
+                streamCreator = UriAccessFactory.OpenUriAs<INMDSCreateStream>(DeviceUri);
+                if (streamCreator != null)
                 {
                     canCreateStream = true;
                 }
@@ -1260,9 +1259,9 @@ namespace Ellemex.DeviceManagerLibrary
             }
             finally
             {
-                if (streamCreater != null)
+                if (streamCreator != null)
                 {
-                    Marshal.FinalReleaseComObject(streamCreater);
+                    Marshal.FinalReleaseComObject(streamCreator);
                 }
             }
 
@@ -1642,8 +1641,7 @@ namespace Ellemex.DeviceManagerLibrary
                     {
                         // The callback is handed to the WPD device info unchanged, and the COM
                         // accessors are released afterwards.
-                        IDCProgressCallback progress= callback;
-                        wpdInfo.SetWPDCallback(progress);
+                        wpdInfo.SetWPDCallback(callback);
                     }
                 }
             }
@@ -1939,7 +1937,7 @@ namespace Ellemex.DeviceManagerLibrary
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         public override void UpdateVolumeSpace()
         {
-            INMDevSDataCarrierInfo2 dataCarInfo = null;
+            INMDevSDataCarrierInfo2 dataCarrierInfo = null;
             INMDSDirectory directory = null;
             INMDevSDeviceInfo deviceInfo = null;
             INMDevSDataCarrierInfoList enumerator = null;
@@ -1966,30 +1964,30 @@ namespace Ellemex.DeviceManagerLibrary
                             {
                                 while (enumerator.MoveNext())
                                 {
-                                    dataCarInfo = enumerator.GetCurrent() as INMDevSDataCarrierInfo2;
-                                    if (dataCarInfo != null)
+                                    dataCarrierInfo = enumerator.GetCurrent() as INMDevSDataCarrierInfo2;
+                                    if (dataCarrierInfo != null)
                                     {
                                         // Only free space is refreshed. The volume is matched by
                                         // Uri equality, and carriers with no matching entry are
                                         // skipped without adding anything new.
                                         var volume = (from item in volumes
-                                                      where item.Uri == new Uri(dataCarInfo.GetUri().AddTrailingAltDirectorySeparator())
+                                                      where item.Uri == new Uri(dataCarrierInfo.GetUri().AddTrailingAltDirectorySeparator())
                                                       select item).FirstOrDefault();
 
                                         if (volume != null)
                                         {
-                                            int taha;
-                                            int tahm;
-                                            dataCarInfo.GetRemainingSpace(out taha, out tahm);
+                                            int blockSize;
+                                            int blockCount;
+                                            dataCarrierInfo.GetRemainingSpace(out blockSize, out blockCount);
                                             // Both values are widened to long before multiplying,
                                             // as in CalculateVolumeSpace, so a large volume cannot
                                             // overflow an int.
-                                            volume.FreeSpace = Convert.ToInt64(taha) * Convert.ToInt64(tahm);
+                                            volume.FreeSpace = Convert.ToInt64(blockSize) * Convert.ToInt64(blockCount);
                                         }
 
                                         // The field is cleared before the release so the finally
                                         // block does not release this object again.
-                                        INMDevSDataCarrierInfo2 dataCarrierInfo2 = Interlocked.Exchange(ref dataCarInfo, null);
+                                        INMDevSDataCarrierInfo2 dataCarrierInfo2 = Interlocked.Exchange(ref dataCarrierInfo, null);
                                         Marshal.FinalReleaseComObject(dataCarrierInfo2);
                                     }
                                 }
@@ -2016,9 +2014,9 @@ namespace Ellemex.DeviceManagerLibrary
                 {
                     Marshal.ReleaseComObject(enumerator);
                 }
-                if (dataCarInfo != null)
+                if (dataCarrierInfo != null)
                 {
-                    Marshal.ReleaseComObject(dataCarInfo);
+                    Marshal.ReleaseComObject(dataCarrierInfo);
                 }
                 if (deviceInfo != null)
                 {
@@ -2266,26 +2264,26 @@ namespace Ellemex.DeviceManagerLibrary
                     return false;
                 }
 
-                XmlDocument deviceInfoMappingXmonDocument = new XmlDocument();
+                XmlDocument deviceInfoMappingXmlDocument = new XmlDocument();
                 // With a null resolver, external DTDs and entities are not fetched while loading.
-                deviceInfoMappingXmonDocument.XmlResolver = null;
-                deviceInfoMappingXmonDocument.Load(deviceScannedXmlPath);
+                deviceInfoMappingXmlDocument.XmlResolver = null;
+                deviceInfoMappingXmlDocument.Load(deviceScannedXmlPath);
 
                 // The device node's element name is "Id" followed by the device id, so id "ABC" is
                 // looked up at "Settings/IdABC".
-                var deviceNode = deviceInfoMappingXmonDocument.SelectSingleNode("Settings/" + deviceIdXmlNodeId + deviceId);
+                var deviceNode = deviceInfoMappingXmlDocument.SelectSingleNode("Settings/" + deviceIdXmlNodeId + deviceId);
                 if (deviceNode == null)
                 {
                     return false;
                 }
 
-                var indexFolersNode = deviceNode.SelectSingleNode("IndexFolders");
-                if (indexFolersNode.IsNullOrEmpty())
+                var indexFoldersNode = deviceNode.SelectSingleNode("IndexFolders");
+                if (indexFoldersNode.IsNullOrEmpty())
                 {
                     return false;
                 }
 
-                XmlNodeList volumes = ((XmlElement)indexFolersNode).GetElementsByTagName("Volume");
+                XmlNodeList volumes = ((XmlElement)indexFoldersNode).GetElementsByTagName("Volume");
                 if (volumes.IsNullOrEmpty())
                 {
                     return false;
@@ -2336,23 +2334,23 @@ namespace Ellemex.DeviceManagerLibrary
                     return false;
                 }
 
-                XmlDocument deviceInfoMappingXmonDocument = new XmlDocument();
-                deviceInfoMappingXmonDocument.XmlResolver = null;
-                deviceInfoMappingXmonDocument.Load(deviceScannedXmlPath);
+                XmlDocument deviceInfoMappingXmlDocument = new XmlDocument();
+                deviceInfoMappingXmlDocument.XmlResolver = null;
+                deviceInfoMappingXmlDocument.Load(deviceScannedXmlPath);
 
-                var deviceNode = deviceInfoMappingXmonDocument.SelectSingleNode("Settings/" + deviceIdXmlNodeId + deviceId);
+                var deviceNode = deviceInfoMappingXmlDocument.SelectSingleNode("Settings/" + deviceIdXmlNodeId + deviceId);
                 if (deviceNode == null)
                 {
                     return false;
                 }
 
-                var indexFolersNode = deviceNode.SelectSingleNode("IndexFolders");
-                if (indexFolersNode == null)
+                var indexFoldersNode = deviceNode.SelectSingleNode("IndexFolders");
+                if (indexFoldersNode == null)
                 {
                     return false;
                 }
 
-                XmlNodeList volumes = ((XmlElement)indexFolersNode).GetElementsByTagName("Volume");
+                XmlNodeList volumes = ((XmlElement)indexFoldersNode).GetElementsByTagName("Volume");
                 if (volumes == null)
                 {
                     return false;
@@ -2373,7 +2371,7 @@ namespace Ellemex.DeviceManagerLibrary
                 }
                 // The save replaces the whole settings file, including other devices' nodes, with
                 // the modified in-memory document.
-                deviceInfoMappingXmonDocument.Save(deviceScannedXmlPath);
+                deviceInfoMappingXmlDocument.Save(deviceScannedXmlPath);
             }
             catch (XmlException ex)
             {
