@@ -560,9 +560,9 @@ namespace Ellemex.DeviceManagerLibrary
 
                            if (folders.Any())
                            {
-                               foreach (var hisotryFolder in folders)
+                               foreach (var historyFolder in folders)
                                {
-                                   Folder.DeleteFolder(mediaLibrary, hisotryFolder);
+                                   Folder.DeleteFolder(mediaLibrary, historyFolder);
                                }
                            }
                        }

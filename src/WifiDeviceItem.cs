@@ -19,7 +19,7 @@ namespace Ellemex.DeviceManagerLibrary
         private AirBurnDevice airBurnDevice;
         private List<VolumeInfo> volumes = new List<VolumeInfo>();
         private bool isStopped;
-        private bool isSucessed = true;
+        private bool isSucceeded = true;
         private int lockCount;
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
         public WifiDeviceItem(AirBurnDevice airBurnDevice)
@@ -159,18 +159,18 @@ namespace Ellemex.DeviceManagerLibrary
             // treated as images.
             var fileName = Path.GetFileNameWithoutExtension(filePath.LocalPath);
             var fileExt = Path.GetExtension(filePath.LocalPath);
-            MediaKind mk = MediaKind.Image;
+            MediaKind mediaKind = MediaKind.Image;
             if (filePath.LocalPath.IsVideo())
             {
-                mk = MediaKind.Video;
+                mediaKind = MediaKind.Video;
             }
             else if (filePath.LocalPath.IsAudio())
             {
-                mk = MediaKind.Audio;
+                mediaKind = MediaKind.Audio;
             }
 
-            var targetpath = GetTargetPath(fileName, fileExt, CurrentVolumeInfo.Uri, mk);
-            return airBurnDevice.FileExists(targetpath);
+            var targetPath = GetTargetPath(fileName, fileExt, CurrentVolumeInfo.Uri, mediaKind);
+            return airBurnDevice.FileExists(targetPath);
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
@@ -241,12 +241,11 @@ namespace Ellemex.DeviceManagerLibrary
         {
             string storageName = airBurnDevice.Storages.First().Name;
             var fileUrl = sourcePath.StartsWith("/" + storageName, StringComparison.Ordinal) ? sourcePath.Substring(storageName.Length + 1) : sourcePath;
-            var filepath = targetPath;
             if (airBurnDevice.Disconnected)
             {
                 throw new Exception("canceled");
             }
-            airBurnDevice.ReadFiles(type, new Dictionary<string, string> { { fileUrl, filepath } });
+            airBurnDevice.ReadFiles(type, new Dictionary<string, string> { { fileUrl, targetPath } });
 
             // Polls every 300 ms until the transfer entry disappears and the target file exists, a
             // cancel request is honoured, or the device disconnects. There is no timeout, so the
@@ -263,7 +262,7 @@ namespace Ellemex.DeviceManagerLibrary
                 // just waits.
                 if (!airBurnDevice.FileTransfers.ContainsKey(fileUrl))
                 {
-                    var dts = airBurnDevice.DataTransfersIn.FirstOrDefault(pair => pair.Value.ContentType == "file" && pair.Value.Path == filepath);
+                    var dts = airBurnDevice.DataTransfersIn.FirstOrDefault(pair => pair.Value.ContentType == "file" && pair.Value.Path == targetPath);
                     // No incoming transfer remains for the target path. The copy counts as done
                     // only if the file is now on disk; otherwise it fails.
                     if (dts.Value == null)
@@ -293,7 +292,7 @@ namespace Ellemex.DeviceManagerLibrary
                             // overflow leaves the method.
                             checked
                             {
-                                callback.Progress((int)sizeValue, (int)fullsize, filepath, 0);
+                                callback.Progress((int)sizeValue, (int)fullsize, targetPath, 0);
                             }
                         }
                         catch (System.Runtime.InteropServices.COMException e)
@@ -332,10 +331,10 @@ namespace Ellemex.DeviceManagerLibrary
                 ex.Data.Add("reason", 100);
                 throw ex;
             }
-            // isStopped and isSucessed are shared instance fields, so only one upload per item can
+            // isStopped and isSucceeded are shared instance fields, so only one upload per item can
             // be tracked at a time. They are reset before the write starts.
             isStopped = false;
-            isSucessed = true;
+            isSucceeded = true;
             // The failure reason is cleared first, so a reason left over from an earlier attempt
             // on the same path cannot be reported for this one.
             airBurnDevice.DataTransferFailureReason[sourcePath] = string.Empty;
@@ -349,10 +348,10 @@ namespace Ellemex.DeviceManagerLibrary
                 Thread.Sleep(300);
                 if (isStopped)
                 {
-                    if (!isSucessed)
+                    if (!isSucceeded)
                     {
                         airBurnDevice.TransferStateChanged -= airBurnDevice_TransferStateChanged;
-                        var exception = new Exception();
+                        Exception exception;
                         // The "Not enough space" reason maps to an exception with "reason" 50. Any
                         // other failure gives a generic exception without a reason.
                         if (airBurnDevice.DataTransferFailureReason[sourcePath] == "Not enough space")
@@ -402,7 +401,7 @@ namespace Ellemex.DeviceManagerLibrary
                         {
                             airBurnDevice.CancelTransfer(dto.Key, null);
                             isStopped = true;
-                            isSucessed = false;
+                            isSucceeded = false;
                         }
                     }
                 }
@@ -438,7 +437,7 @@ namespace Ellemex.DeviceManagerLibrary
             if (e.State == TransferState.Transferred)
             {
                 isStopped = true;
-                isSucessed = e.Succeeded;
+                isSucceeded = e.Succeeded;
             }
 
         }
