@@ -364,11 +364,11 @@ namespace Ellemex.DeviceManagerLibrary
             }
             foreach (var device in snapshot)
             {
-                var _deviceUri = device.DeviceUri;
-                if (!_deviceUri.Equals(deviceUri) && _deviceUri.Host.Equals(deviceUri.Host, StringComparison.CurrentCultureIgnoreCase))
+                var listedDeviceUri = device.DeviceUri;
+                if (!listedDeviceUri.Equals(deviceUri) && listedDeviceUri.Host.Equals(deviceUri.Host, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    Trace.TraceInformation("Update device capabilities for " + _deviceUri.ToString());
-                    device.UpdateDeviceCapabilities(_deviceUri);
+                    Trace.TraceInformation("Update device capabilities for " + listedDeviceUri.ToString());
+                    device.UpdateDeviceCapabilities(listedDeviceUri);
                 }
             }
         }

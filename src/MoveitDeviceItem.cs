@@ -2071,9 +2071,9 @@ namespace Ellemex.DeviceManagerLibrary
                                         return true;
                                     }
                                 }
-                                catch (Exception exception1)
+                                catch (Exception exception)
                                 {
-                                    MHStackTrace.Instance.Trace(exception1);
+                                    MHStackTrace.Instance.Trace(exception);
                                     continue;
                                 }
                                 finally
