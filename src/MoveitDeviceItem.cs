@@ -539,12 +539,12 @@ namespace Ellemex.DeviceManagerLibrary
                     // ordered by total space with the largest first. For example, flash volumes of
                     // 8 GB and 16 GB and a 32 GB card end up as 16 GB, 8 GB, 32 GB.
                     var sortedFixedVolumes = from item in fixedVolumes
-                                     orderby item.TotalSpace descending
-                                     select item;
+                                             orderby item.TotalSpace descending
+                                             select item;
 
                     var sortedRemovableVolumes = from item in removableVolumes
-                                          orderby item.TotalSpace descending
-                                          select item;
+                                                 orderby item.TotalSpace descending
+                                                 select item;
 
                     foreach (var volume in sortedFixedVolumes)
                     {
