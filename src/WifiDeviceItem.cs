@@ -239,8 +239,7 @@ namespace Ellemex.DeviceManagerLibrary
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Usage", "CA2201:DoNotRaiseReservedExceptionTypes")]
         private void CopyFileToPC(string type, string sourcePath, string targetPath, INMDSProgressCallback callback)
         {
-            string storageName = airBurnDevice.Storages.First().Name;
-            var fileUrl = sourcePath.StartsWith("/" + storageName, StringComparison.Ordinal) ? sourcePath.Substring(storageName.Length + 1) : sourcePath;
+            var fileUrl = GetStorageRelativePath(sourcePath);
             if (airBurnDevice.Disconnected)
             {
                 throw new Exception("canceled");
@@ -425,6 +424,16 @@ namespace Ellemex.DeviceManagerLibrary
             }
         }
 
+        /// <summary>
+        /// Makes a device path relative by removing the leading "/" plus the name of the first
+        /// storage. A path that does not start with it is returned unchanged.
+        /// </summary>
+        private string GetStorageRelativePath(string devicePath)
+        {
+            string storageName = airBurnDevice.Storages.First().Name;
+            return devicePath.StartsWith("/" + storageName, StringComparison.Ordinal) ? devicePath.Substring(storageName.Length + 1) : devicePath;
+        }
+
         public void Browse()
         {
             airBurnDevice.Browse();
@@ -470,9 +479,7 @@ namespace Ellemex.DeviceManagerLibrary
             {
                 mediaType = "Photo";
             }
-            // Device paths are made relative by removing the leading "/" plus the name of the first storage.
-            string storageName = airBurnDevice.Storages.First().Name;
-            var fileUrl = sourceUri.LocalPath.StartsWith("/" + storageName, StringComparison.Ordinal) ? sourceUri.LocalPath.Substring(storageName.Length + 1) : sourceUri.LocalPath;
+            var fileUrl = GetStorageRelativePath(sourceUri.LocalPath);
             airBurnDevice.DeleteFile(mediaType, new List<string> { fileUrl });
 
             while (true)
